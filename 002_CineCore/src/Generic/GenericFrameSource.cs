@@ -1,0 +1,44 @@
+using Cine.Core.Diagnostics;
+using Cine.Core.Dicom;
+using Cine.Core.Imaging;
+using Cine.Core.Video;
+
+namespace Cine.Core.Generic;
+
+public interface IGenericFrameSource : IFrameSource
+{
+    /// <summary>経過ミリ秒が分かるとき。</summary>
+    double? ElapsedMs(int index);
+
+    /// <summary>代表コマの候補。先頭から順に見て、無地なら次を見る。</summary>
+    IReadOnlyList<int> RepresentativeCandidates();
+
+    int FrameCount { get; }
+    FrameRate Rate { get; }
+    string Description { get; }
+
+    /// <summary>入力の種別。</summary>
+    string Kind { get; }
+
+    double DurationMs { get; }
+
+    /// <summary>コマの位置がどこから得られたか。</summary>
+    string IndexSource { get; }
+
+    DataStructureSnapshot Snapshot { get; }
+}
+
+public static class GenericFrameSources
+{
+    /// <summary>
+    /// Any kind other than "image" is treated as video. An empty ordered list falls back to the
+    /// primary file alone. For .avi the direct reader is tried first, and a null from TryOpen falls
+    /// back to MediaFileFrameSource.
+    /// </summary>
+    public static IGenericFrameSource Open(string inputKind, string primaryFile, IReadOnlyList<string> orderedFiles) =>
+        inputKind == "image"
+            ? new ImageFileFrameSource(orderedFiles.Count > 0 ? orderedFiles : [primaryFile])
+            : Path.GetExtension(primaryFile).Equals(".avi", StringComparison.OrdinalIgnoreCase)
+                && AviMjpegFrameSource.TryOpen(primaryFile) is { } avi ? avi
+            : MediaFileFrameSource.Open(primaryFile);
+}

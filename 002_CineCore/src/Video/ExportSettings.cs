@@ -1,0 +1,121 @@
+using System.Threading;
+using Cine.Core.Imaging;
+
+namespace Cine.Core.Video;
+
+// 動画アドオンの設定（class-design-video-addon.md §1〜§3）。
+// 書き出しの種類（動画／静止画）と、動画の速度・品質は、どちらも Cine.Core に置く（FR-02・§VI）。
+
+/// <summary>
+/// 書き出し形式。Png・Jpeg は静止画（<see cref="VideoFormatExtensions.IsStill"/>）。
+/// </summary>
+public enum VideoFormat
+{
+    /// <summary>
+    /// Values are implicit, from Mp4 = 0 to Jpeg = 3; reordering or inserting members changes them.
+    /// </summary>
+    Mp4,
+    Gif,
+    Png,
+    Jpeg
+}
+
+/// <summary>
+/// 再生速度（FR-02/FR-12）。
+/// <c>Factor</c> は等倍を1とした倍率。
+/// <c>ExplicitFps</c> が入っていれば倍率は無視される（Recommended Default: null）。
+/// </summary>
+public sealed record PlaybackSpeed(double Factor, double? ExplicitFps = null)
+{
+    public static readonly PlaybackSpeed Quarter = new(0.25);
+    public static readonly PlaybackSpeed Half = new(0.5);
+    public static readonly PlaybackSpeed Normal = new(1.0);
+    public static readonly PlaybackSpeed Double = new(2.0);
+
+    /// <summary>
+    /// 速度を直接指定（FR-12: Recommended Default は 15 → Factor=1, ExplicitFps=15）。
+    /// </summary>
+    public static PlaybackSpeed Fixed(double fps) => new(1.0, fps);
+
+    /// <summary>
+    /// 実際に使う fps（FR-12本文の式）。
+    ///   <c>ExplicitFps</c> があれば（Factor は無視）、なければ <c>sourceFps × Factor</c>。
+    ///   0 以下だったら 15fps。60fps を超えたら 60fps。
+    /// </summary>
+    public double ResolveFps(double sourceFps)
+    {
+        // ExplicitFps wins even when Factor is not 1. Without it, a 30 fps source at 0.5 gives 15.
+        var fps = ExplicitFps ?? sourceFps * Factor;
+        // Zero or negative results, including an ExplicitFps of 0, fall back to 15 before the
+        // limits below apply.
+        if (fps <= 0) fps = 15;
+        // The cap of 60 comes before the floor of 1. For example, a 2 fps source at 0.25 gives
+        // 0.5, which is raised to 1.
+        if (fps > 60) fps = 60;
+        // 下限を置かないと、極端な低速指定でフレーム数 0 → エンコード失敗（失敗複合）になる
+        // （再研究 §3 項目6の加筆点）。60fps は越えない。
+        if (fps < 1) fps = 1;
+        return fps;
+    }
+
+    /// <summary>ダイアログの表示用（例「0.5倍（ゆっくり）（7.5 fps）」「15 fps（直接指定）」）。</summary>
+    public string Describe(double sourceFps)
+    {
+        var fps = ResolveFps(sourceFps);
+        // Shows the clamped rate, so an ExplicitFps of 120 reads as 60 fps.
+        if (ExplicitFps is not null) return $"{fps:0.##} fps（直接指定）";
+        // These are exact double matches. 0.25, 0.5, 1.0 and 2.0 are exact in binary; any other
+        // factor gets the generic label.
+        var label = Factor switch
+        {
+            0.25 => "0.25倍（かなりゆっくり）",
+            0.5 => "0.5倍（ゆっくり）",
+            1.0 => "等倍（元のまま）",
+            2.0 => "2倍（早送り）",
+            _ => $"{Factor:0.##}倍",
+        };
+        return $"{label}（{fps:0.#} fps）";
+    }
+}
+
+/// <summary>
+/// 書き出し種別ダイアログで選んだ結果（FR-02 出力フォーマット・品質。本文§「13」資条件（c）の拡張点）。
+/// すべて <c>Recommended Default</c> で埋める（アドオンnull注入）。
+/// </summary>
+public sealed record ExportOptions
+{
+    /// <summary>出力フォーマット（mp4/gif/png/jpeg）。文字の焼き込みの既定は on（FR-16）。</summary>
+    public VideoFormat Format { get; init; } = VideoFormat.Mp4;
+
+    /// <summary>出力横幅（px）。未指定なら元の横幅のまま（低優先度）。</summary>
+    public int? TargetWidth { get; init; }
+
+    /// <summary>JPEG の品質（1〜100）。mp4/gif/png では使わない。</summary>
+    public int JpegQuality { get; init; } = StillExporter.JpegQualityHigh; // FR-16 / 推奨値 95
+
+    /// <summary>再生速度（mp4/gif。PNG/JPEG では使わない＝FR-02最終パラグラフ）。</summary>
+    public PlaybackSpeed Speed { get; init; } = PlaybackSpeed.Normal;
+
+    /// <summary>
+    /// 動画の品質（mp4/gif。FR-02）。PNG/JPEG では使わない。
+    /// </summary>
+    public VideoQuality Quality { get; init; } = new();
+
+    /// <summary>出力する最初のフレーム番号（0始まり・Recommended Default: 0）。</summary>
+    public int StartFrame { get; init; }
+
+    /// <summary><c>null</c> なら最後のフレームまで。</summary>
+    public int? EndFrame { get; init; }
+
+    /// <summary>文字の焼き込み（FR-09/FR-16。Recommended Default=true）。</summary>
+    public bool Watermark { get; init; } = true;
+
+    /// <summary>黒塗り（FR-11。不変条件よりの推奨既定=「常に使わない」を外から注入）。</summary>
+    public MaskSet Masks { get; init; } = MaskSet.Empty;
+
+    /// <summary>中止の合図（FR-03の早期中止。Cine.Core は WPF非依存のため CancellationToken のみ）。</summary>
+    public CancellationToken Cancellation { get; init; } = default;
+
+    /// <summary>進捗報告（FR-03「書き出し中 i / n」。推奨＝フレーム単位・null で無通知）。</summary>
+    public System.IProgress<int>? FrameProgress { get; init; }
+}
