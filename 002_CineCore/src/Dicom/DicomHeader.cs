@@ -141,8 +141,8 @@ public sealed class DicomHeader
                 SliceLocation = DicomTagReader.GetDouble(ds, DicomTag.SliceLocation),
 
                 FrameCount = frames,
-                Rows = DicomTagReader.GetUShort(ds, DicomTag.Rows),
-                Columns = DicomTagReader.GetUShort(ds, DicomTag.Columns),
+                Rows = DicomTagReader.GetUShort(ds, DicomTag.Rows, 0),
+                Columns = DicomTagReader.GetUShort(ds, DicomTag.Columns, 0),
                 PhotometricInterpretation = DicomTagReader.GetString(ds, DicomTag.PhotometricInterpretation),
                 FrameTimeMs = DicomTagReader.GetDouble(ds, DicomTag.FrameTime),
 
