@@ -3,9 +3,7 @@ using System.Windows.Media;
 using Cine.Core.Dicom;
 using Cine.Core.Data;
 using Cine.Core.Licensing;
-using Cine.Core.Mask;
 using Cine.Core.Video;
-using Cine.Core.Widgets;
 using Cine.App.Localization;
 
 namespace Cine.App.ViewModels;
@@ -298,7 +296,7 @@ public sealed partial class MainViewModel : Notifier
     /// 状態チップを押したときの操作の文言。試用中と期限切れはライセンスコードの入力、それ以外は開く。
     /// </summary>
     public static string LicenseActionFor(LicenseState state) =>
-        state is LicenseState.Trial or LicenseState.Expired
+        state is LicenseState.NoLicense or LicenseState.Expired
             ? Loc.S("License_ChipEnterCode")
             : Loc.S("License_ChipOpen");
 
@@ -331,19 +329,23 @@ public sealed partial class MainViewModel : Notifier
         _ => Loc.S("Convert_WatermarkWarn"),
     };
 
-    /// <summary>ライセンスの状態を表示に反映する。</summary>
-    public void ApplyLicense(LicenseStatus status)
-    {
+    /// <summary>ライセンスの状態の一行（状態チップ・ライセンス画面・設定画面で同じ文）。</summary>
+    public static string LicenseTextFor(LicenseStatus status) =>
         // A licensed, unlimited status shows the demo label rather than a remaining-days count.
-        LicenseText = status.State switch
+        status.State switch
         {
-            LicenseState.Licensed => status.IsUnlimited
+            LicenseState.Active => status.IsUnlimited
                 ? Loc.S("License_Demo")
                 : Loc.F("License_Remaining", status.RemainingDays),
             LicenseState.Expired => Loc.S("License_Expired"),
             LicenseState.ClockSuspect => Loc.S("License_ClockSuspect"),
             _ => Loc.S("License_Trial"),
         };
+
+    /// <summary>ライセンスの状態を表示に反映する。</summary>
+    public void ApplyLicense(LicenseStatus status)
+    {
+        LicenseText = LicenseTextFor(status);
         LicenseAction = LicenseActionFor(status.State);
         // Expired and ClockSuspect always warn, whatever ShouldWarn says.
         LicenseWarn = status.ShouldWarn || status.State is LicenseState.Expired or LicenseState.ClockSuspect;
@@ -425,6 +427,9 @@ public sealed partial class MainViewModel : Notifier
         _selectedSeries is not null && _frameCount > 1 && _ranges.TryGetValue(_selectedSeries.SeriesUid, out var r)
             ? r.ClampTo(_frameCount)
             : null;
+
+    /// <summary>参照中シリーズに範囲が指定してあるか。</summary>
+    public bool HasRange => CurrentRange is not null;
 
     public bool CanClearRange => CanPlay && HasRange;
 

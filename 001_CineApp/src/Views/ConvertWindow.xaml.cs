@@ -1332,7 +1332,7 @@ public partial class ConvertWindow : Window
                 FrameProgress = perFrame,
             };
             // 書き出す図の名前は左のファイルのものを使う。
-            var baseName = VideoExporter.BuildBaseName(settings.KeepPatientId ? left.PatientId : null, left.StudyDate, left.SeriesNumber, sequence: 1);
+            var baseName = VideoExporter.BuildBaseName(settings.KeepPatientId ? left.PatientId : null, left.StudyDate, left.SeriesNumber, anonymousIndex: 1);
             var fileName = VideoExporter.EnsureUniquePath(Path.Combine(settings.OutputFolder, VideoExporter.BuildSideBySideFileName(baseName, settings.Format)));
             var result = VideoExporter.ExportSideBySide(new SideBySidePart(leftSource, left.Masks, request.Left),
                 new SideBySidePart(rightSource, right.Masks, request.Right), request.Step, request.End, fileName, options);

@@ -125,7 +125,7 @@ public partial class LicenseWindow : Window
     /// <summary>購入ページを開く。</summary>
     private void OpenBuyPage()
     {
-        const string buyUrl = "https://shop.example/cine/buy/";
+        const string buyUrl = HelpLinks.BuyPage;
         if (HelpLinks.OpenUrl(buyUrl, out var error))
         {
             Operations?.Add("購入ページを開いた（ブラウザ）");
@@ -141,7 +141,7 @@ public partial class LicenseWindow : Window
     /// <summary>紹介コードのページを開く。</summary>
     private void OpenRefPage()
     {
-        const string refUrl = "https://shop.example/cine/ref/";
+        const string refUrl = HelpLinks.RefPage;
         if (HelpLinks.OpenUrl(refUrl, out var error))
         {
             Operations?.Add("紹介コードのページを開いた（ブラウザ）");

@@ -76,9 +76,9 @@ public partial class MainWindow
     {
         StopPlayback();
         var path = Cine.App.Help.HelpLinks.ManualPath;
-        // Ok opens the file. NotFound and every other outcome offer the web page instead.
+        // Opened means the file opened. NotFound and every other outcome offer the web page instead.
         var outcome = Cine.App.Help.HelpLinks.OpenManual(path, out var reason);
-        if (outcome == Cine.App.Help.HelpLinks.OpenOutcome.Ok)
+        if (outcome == Cine.App.Help.HelpLinks.OpenOutcome.Opened)
         {
             Log("取扱説明書を開いた");
             return;
@@ -100,7 +100,7 @@ public partial class MainWindow
                 MessageBoxButton.YesNo, MessageBoxImage.Information, MessageBoxResult.Yes) != MessageBoxResult.Yes)
             return;
 
-        var url = Cine.App.Help.HelpLinks.ManualUrl;
+        var url = Cine.App.Help.HelpLinks.ManualPage;
         var openUrl = Cine.App.Help.HelpLinks.OpenUrl(url, out var urlReason);
         if (openUrl) Log("取扱説明書の Web のページを開いた（ブラウザ）");
         else Log($"ブラウザを開けなかった（取扱説明書の Web・{urlReason ?? "不明"}）");

@@ -111,7 +111,7 @@ public partial class MainWindow
             }
             var (title, text) = MainViewModel.BuildGenericImportMessage(
                 summary.Videos, summary.ImageFolders, summary.Images,
-                prepared.AlreadyRegistered, suggestCdRip: fromRemovable && !fromMedia);
+                prepared.AlreadyRegistered, fromRemovable: fromRemovable && !fromMedia);
             Model.SetStatus(title, text);
             Log("汎用ファイルの取り込み完了: "
                 + $"動画 {summary.Videos}・画像 {summary.ImageFolders} 組（{summary.Images} 枚）"

@@ -22,6 +22,17 @@ public partial class MainWindow
         if (item is not null) { item.IsSelected = true; item.Focus(); }
     }
 
+    /// <summary>押された要素から親をたどり、最初に見つかった T を返す。文字の一部など
+    /// ContentElement は見た目の木に無いので、論理の木でたどる。</summary>
+    private static T? FindAncestor<T>(DependencyObject? current) where T : DependencyObject
+    {
+        while (current is not null && current is not T)
+            current = current is System.Windows.Media.Visual or System.Windows.Media.Media3D.Visual3D
+                ? System.Windows.Media.VisualTreeHelper.GetParent(current)
+                : LogicalTreeHelper.GetParent(current);
+        return current as T;
+    }
+
     private void OnTreeContextMenuOpening(object sender, ContextMenuEventArgs e)
     {
         // The right-click flag is used once. A menu opened from the keyboard acts on the selected

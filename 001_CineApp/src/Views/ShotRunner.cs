@@ -160,9 +160,9 @@ public static class ShotRunner
         shots.Add(Capture(outputDirectory, "19_問題報告_自分から", BuildReport(crash: false)));
 
         // ── 汎用ファイルと時刻指定 ──
-        shots.Add(Capture(outputDirectory, "30_取り込み_汎用_小窓1_フォルダ", new GenericImportWindow(SampleGenericScan(withItems: true), fromDevice: false)));
-        shots.Add(Capture(outputDirectory, "31_取り込み_汎用_小窓1_CD", new GenericImportWindow(SampleGenericScan(withItems: true), fromDevice: true)));
-        shots.Add(Capture(outputDirectory, "32_取り込み_汎用_小窓2_取り込めない", new GenericImportWindow(SampleGenericScan(withItems: false), fromDevice: false)));
+        shots.Add(Capture(outputDirectory, "30_取り込み_汎用_小窓1_フォルダ", new GenericImportWindow(SampleGenericScan(withItems: true), fromMedia: false)));
+        shots.Add(Capture(outputDirectory, "31_取り込み_汎用_小窓1_CD", new GenericImportWindow(SampleGenericScan(withItems: true), fromMedia: true)));
+        shots.Add(Capture(outputDirectory, "32_取り込み_汎用_小窓2_取り込めない", new GenericImportWindow(SampleGenericScan(withItems: false), fromMedia: false)));
         shots.Add(Capture(outputDirectory, "33_取り込み_確かめ中", BuildProgress(new ImportProgress(ImportPhase.Fingerprinting, 7, 13, null))));
         shots.Add(Capture(outputDirectory, "34_メイン_汎用ファイル", BuildMain(false, testDataRoot, generic: true)));
         shots.Add(Capture(outputDirectory, "35_メイン_DICOMと動画", BuildMain(false, testDataRoot, dicomWithVideos: true)));
@@ -218,16 +218,16 @@ public static class ShotRunner
         };
         model.LicenseAction = MainViewModel.LicenseActionFor(license switch
         {
-            LicenseSample.NearEnd => Cine.Core.Licensing.LicenseState.Near,
+            LicenseSample.NearEnd => Cine.Core.Licensing.LicenseState.Active,
             LicenseSample.Expired => Cine.Core.Licensing.LicenseState.Expired,
-            _ => Cine.Core.Licensing.LicenseState.Trial
+            _ => Cine.Core.Licensing.LicenseState.NoLicense
         });
         // The warning style is on for NearEnd and Expired only. The watermark notice is hidden
         // only for NearEnd, so its text is built from Trial or Expired.
         model.LicenseWarn = license != LicenseSample.Trial;
         model.ShowWatermarkNotice = license != LicenseSample.NearEnd;
         model.WatermarkNoticeText = MainViewModel.WatermarkNoticeFor(license == LicenseSample.Expired
-            ? Cine.Core.Licensing.LicenseState.Expired : Cine.Core.Licensing.LicenseState.Trial);
+            ? Cine.Core.Licensing.LicenseState.Expired : Cine.Core.Licensing.LicenseState.NoLicense);
 
         // With empty set there are no sample studies, but RefreshStudies still runs on the empty
         // list.
@@ -256,8 +256,8 @@ public static class ShotRunner
         if (dicomWithVideos)
         {
             (string message, string detail) = MainViewModel.BuildImportMessage(
-                dicomStudies: 1, dicomSeries: 1, dicomRead: 60, dicomSkipped: 0,
-                newDicomStudies: 0, newDicomSeries: 0, failure: null, canceled: false, videosAdded: 2);
+                newStudies: 0, newSeries: 0, newInstances: 60, updatedInstances: 0, copiedFiles: 0,
+                alreadyRegistered: 0, unsupportedByFormat: new Dictionary<string, int>(), videosAlongside: 2);
             model.SetStatus(message, detail);
         }
 
@@ -299,7 +299,7 @@ public static class ShotRunner
         model.PreviewError = "";
         window.ShowSeriesInfo(calibration);
 
-        (string message, string detail) = MainViewModel.BuildGenericImportMessage(fileCount: 2, groupCount: 1, imageRead: 12, skipped: 0, canceled: false);
+        (string message, string detail) = MainViewModel.BuildGenericImportMessage(videos: 2, imageFolders: 1, images: 12, alreadyRegistered: 0, fromRemovable: false);
         model.SetStatus(message, detail);
     }
 
@@ -463,7 +463,7 @@ public static class ShotRunner
             // from it after BuildMask returns.
             Opened.Add(player);
             // 本番では MainWindow から対象の文を渡す．見本でもここで渡す
-            window.Attach(player, "TEST^PATIENT-A　#1 Cardiac 4CH cine", mosaic ? "" : Loc.F("Mask_OfJobs", 2, 3));
+            window.Attach(player, "TEST^PATIENT-A　#1 Cardiac 4CH cine", mosaic ? "" : Loc.F("Mask_OfJobs", 2, 3), "", null);
             if (window.Model.PreviewImage is BitmapSource probe)
             {
                 // The template size shown is the pixel size of the preview the player produced.
@@ -518,7 +518,7 @@ public static class ShotRunner
         // Each value is the source rate of one series, so the array length equals seriesCount.
         double[] rates = singleSeries ? new[] { 15d } : new[] { 15d, 30d, 15d };
 
-        ConvertWindow window = new(Array.Empty<ConvertJob>(), main.Speed, main.ConvertSpeedText(rates), true, null, null, Cine.Core.Licensing.LicenseState.Trial, main, rates);
+        ConvertWindow window = new(Array.Empty<ConvertJob>(), main.Speed, main.ConvertSpeedText(rates), true, null, null, Cine.Core.Licensing.LicenseState.NoLicense, main, rates);
         ConvertViewModel model = window.Model;
         model.SeriesCount = seriesCount;
         // Join choices exist only when there are at least two series to join.
