@@ -78,7 +78,7 @@ public static class GenericImportRunner
 
                     files = new List<GenericImportFile>(copiedFiles.Count);
                     var target = createdFolder;
-                    if (item.Kind == GenericKind.Images)
+                    if (item.Kind == GenericKind.Image)
                     {
                         imagesCount++;
                         // Each image item gets its own subfolder (images0001, images0002, ...).
@@ -125,7 +125,7 @@ public static class GenericImportRunner
                     NameDate = item.NameDate,
                     ContentKey = key,
                     OriginalName = SafeFileName(item.Files[0].Path),
-                    OriginalFolder = item.Kind == GenericKind.Images
+                    OriginalFolder = item.Kind == GenericKind.Image
                         ? SafeFileName(item.SourcePath.TrimEnd('\\', '/'))
                         : null,
                 });

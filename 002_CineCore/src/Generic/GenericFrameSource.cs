@@ -5,29 +5,6 @@ using Cine.Core.Video;
 
 namespace Cine.Core.Generic;
 
-public interface IGenericFrameSource : IFrameSource
-{
-    /// <summary>経過ミリ秒が分かるとき。</summary>
-    double? ElapsedMs(int index);
-
-    /// <summary>代表コマの候補。先頭から順に見て、無地なら次を見る。</summary>
-    IReadOnlyList<int> RepresentativeCandidates();
-
-    int FrameCount { get; }
-    FrameRate Rate { get; }
-    string Description { get; }
-
-    /// <summary>入力の種別。</summary>
-    string Kind { get; }
-
-    double DurationMs { get; }
-
-    /// <summary>コマの位置がどこから得られたか。</summary>
-    string IndexSource { get; }
-
-    DataStructureSnapshot Snapshot { get; }
-}
-
 public static class GenericFrameSources
 {
     /// <summary>

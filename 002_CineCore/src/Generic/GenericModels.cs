@@ -1,14 +1,5 @@
 namespace Cine.Core.Generic;
 
-public enum GenericKind
-{
-    /// <summary>単一動画ファイル。</summary>
-    Video,
-
-    /// <summary>連続画像フォルダ。</summary>
-    Image,
-}
-
 public sealed class GenericFile
 {
     public required string Path { get; init; }

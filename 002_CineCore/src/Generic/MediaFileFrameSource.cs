@@ -1,3 +1,4 @@
+#nullable disable
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -264,15 +265,15 @@ namespace Cine.Core.Generic
             }
 
             // まず全部外してから、映像「だけ」を選ぶ
-            _reader.SetStreamSelection(MfRead.MF_SOURCE_READER_ALL_STREAMS, false);
-            MfRead.Check(_reader.SetStreamSelection(MfRead.MF_SOURCE_READER_FIRST_VIDEO_STREAM, true), "映像を選ぶ");
+            _reader.SetStreamSelection(MfRead.ALL_STREAMS, false);
+            MfRead.Check(_reader.SetStreamSelection(MfRead.FIRST_VIDEO, true), "映像を選ぶ");
             MfRead.Check(MfRead.MFCreateMediaType(out IntPtr t), "型を作る");
             try
             {
                 var a = MfRead.Com<IMFAttributesR>(t);
                 a.SetGUID(MfRead.MF_MT_MAJOR_TYPE, MfRead.MFMediaType_Video);
                 a.SetGUID(MfRead.MF_MT_SUBTYPE, MfRead.MFVideoFormat_RGB32);
-                int hr = _reader.SetCurrentMediaType(MfRead.MF_SOURCE_READER_FIRST_VIDEO_STREAM, IntPtr.Zero, t);
+                int hr = _reader.SetCurrentMediaType(MfRead.FIRST_VIDEO, IntPtr.Zero, t);
                 Marshal.ReleaseComObject(a);
                 MfRead.Check(hr, "RGB32 で受け取る指定");
             }
@@ -301,7 +302,7 @@ namespace Cine.Core.Generic
             {
                 return;
             }
-            if (_reader.GetCurrentMediaType(MfRead.MF_SOURCE_READER_FIRST_VIDEO_STREAM, out IntPtr t) < 0)
+            if (_reader.GetCurrentMediaType(MfRead.FIRST_VIDEO, out IntPtr t) < 0)
             {
                 return;
             }
@@ -347,7 +348,7 @@ namespace Cine.Core.Generic
             // stream is treated as ended.
             for (int guard = 0; guard < 1000; guard++)
             {
-                int hr = _reader.ReadSample(MfRead.MF_SOURCE_READER_FIRST_VIDEO_STREAM, 0,
+                int hr = _reader.ReadSample(MfRead.FIRST_VIDEO, 0,
                     out _, out uint flags, out long t, out IntPtr s);
                 if (hr < 0)
                 {
@@ -355,13 +356,13 @@ namespace Cine.Core.Generic
                     _endOfStream = true;
                     return false;
                 }
-                if ((flags & MfRead.MF_SOURCE_READERF_CURRENTMEDIATYPECHANGED) != 0)
+                if ((flags & MfRead.FLAG_CURRENT_MEDIA_TYPE_CHANGED) != 0)
                 {
                     // The size and stride must follow a type change before this sample is
                     // converted.
                     UpdateType();
                 }
-                if ((flags & MfRead.MF_SOURCE_READERF_ERROR) != 0)
+                if ((flags & MfRead.FLAG_ERROR) != 0)
                 {
                     if (s != IntPtr.Zero)
                     {
@@ -371,7 +372,7 @@ namespace Cine.Core.Generic
                     _endOfStream = true;
                     return false;
                 }
-                if ((flags & MfRead.MF_SOURCE_READERF_ENDOFSTREAM) != 0)
+                if ((flags & MfRead.FLAG_END_OF_STREAM) != 0)
                 {
                     // A sample that arrives with the end flag is still returned. The next call
                     // returns false.
