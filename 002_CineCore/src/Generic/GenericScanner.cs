@@ -1,4 +1,5 @@
 using System.IO;
+using System.Text.RegularExpressions;
 
 namespace Cine.Core.Generic;
 
@@ -60,7 +61,7 @@ public static class GenericScanner
         }
         foreach (var (folder, files) in folders)
         {
-            files.Sort((a, b) => StringComparer.OrdinalIgnoreCase.Compare(Path.GetFileName(a.Path), Path.GetFileName(b.Path)));
+            files.Sort((a, b) => StringComparer.OrdinalIgnoreCase.Compare(NameKey(a.Path), NameKey(b.Path)));
             result.Items.Add(new GenericItem
             {
                 Kind = GenericKind.Image,
@@ -79,6 +80,12 @@ public static class GenericScanner
     /// </summary>
     public static int CountVideos(string root, CancellationToken cancellationToken)
         => FilesUnder(root).TakeWhile(_ => !cancellationToken.IsCancellationRequested).Count(GenericFileTypes.IsVideo);
+
+    /// <summary>
+    /// 名前の順に並べるための鍵。数字の並びは数として比べる（2.jpg は 10.jpg より前）。
+    /// </summary>
+    private static string NameKey(string path) =>
+        Regex.Replace(Path.GetFileName(path), @"\d+", m => m.Value.PadLeft(20, '0'));
 
     private static IEnumerable<string> FilesUnder(string path)
     {
