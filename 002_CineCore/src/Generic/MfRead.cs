@@ -5,7 +5,7 @@ namespace Cine.Core.Generic;
 
 /// <summary>
 /// Media Foundation (Windows 出荷の mfreadwrite / mfplat) を P/Invoke 単一規約
-/// (NativeMethods / IntPtr) で呼ぶ足場。<see cref="MfSourceReaderDecoder"/> 専用。
+/// (NativeMethods / IntPtr) で呼ぶ足場。<see cref="MediaFileFrameSource"/> と <see cref="SourceReaderIndex"/> 専用。
 ///
 ///   mfplat.dll      … MFStartup / MFShutdown / MFCreateMediaType / MFCreateAttributes
 ///   mfreadwrite.dll … MFCreateSourceReaderFromURL
