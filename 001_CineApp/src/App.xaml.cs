@@ -17,13 +17,13 @@ namespace Cine.App;
 /// <summary>アプリ骨格。</summary>
 public partial class App : Application
 {
+    private AppServices? _services;
+    private AppLog? _log;
+    private SingleInstance? _singleInstance;
     /// <summary>
     /// Set only for a process that lost the single-instance check; OnExit then skips logging, the
     /// socket check and disposal.
     /// </summary>
-    private AppServices? _services;
-    private AppLog? _log;
-    private SingleInstance? _singleInstance;
     private bool _secondInstance;
 
     protected override void OnStartup(StartupEventArgs e)
