@@ -15,7 +15,7 @@ public static class LicenseCode
     public const int GroupSize = 4;
 
     /// <summary>使う文字の並び（32種・添字は 5bit）。I L O U は字形の読み違えを避けて落としてある。</summary>
-    private const string Alphabet = "0123456789ABCDEFGHJKMNPQRSTVWXYZ";
+    internal const string Alphabet = "0123456789ABCDEFGHJKMNPQRSTVWXYZ";
 
     /// <summary>画面に出す姿。<c>XXXX-XXXX-XXXX-XXXX</c>。正規化済みの値を渡す。</summary>
     public static string Format(string normalized)
