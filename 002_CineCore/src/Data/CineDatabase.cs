@@ -4,7 +4,7 @@ namespace Cine.Core.Data;
 
 /// <summary>
 /// 一覧・マスクテンプレート・ライセンス・設定を入れる SQLite のデータベース。
-/// 開いたときに足りない表を作る。使うのは UI の スレッドだけ。
+/// 開いたときに足りない表を作る。使うのは UI のスレッドだけ。
 /// </summary>
 public sealed class CineDatabase : IDisposable
 {
