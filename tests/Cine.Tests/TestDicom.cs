@@ -58,16 +58,9 @@ internal sealed class TestDicom
         Add(tag, "SQ", [], undefinedLength ? -1 : 0, items);
 
     /// <summary>Encapsulated pixel data: a Basic Offset Table (empty when null) and the fragments.</summary>
-    public TestDicom AddFragments(uint[]? offsetTable, params byte[][] fragments)
-    {
-        var items = new MemoryStream();
-        var w = new BinaryWriter(items);
-        foreach (var item in fragments.Prepend((offsetTable ?? []).SelectMany(BitConverter.GetBytes).ToArray()))
-        {
-            w.Write((ushort)0xFFFE); w.Write((ushort)0xE000); w.Write(item.Length); w.Write(item);
-        }
-        return Add(DicomTag.PixelData, "OB", items.ToArray(), -1);
-    }
+    public TestDicom AddFragments(uint[]? offsetTable, params byte[][] fragments) =>
+        Add(DicomTag.PixelData, "OB", fragments.Prepend((offsetTable ?? []).SelectMany(BitConverter.GetBytes).ToArray())
+            .SelectMany(f => Header(0xFFFE, 0xE000, (uint)f.Length, false).Concat(f)).ToArray(), -1);
 
     public string Write(string path)
     {
