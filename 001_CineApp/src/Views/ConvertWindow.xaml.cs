@@ -1078,6 +1078,7 @@ public partial class ConvertWindow : Window
                     break;
                 case nameof(SideBySideViewModel.IsCoarse):
                 case nameof(SideBySideViewModel.IsHoldLast):
+                    UpdateTemporalNote();
                     UpdateSizeEstimate();
                     break;
                 case nameof(SideBySideViewModel.ShowSpacingChoice):
@@ -1092,6 +1093,77 @@ public partial class ConvertWindow : Window
     void UpdateTemporalNote()
     {
         UpdateSideTemporalNoteCore();
+    }
+
+    /// <summary>左右に並べる 2 本を並べる順に開き、動かせる範囲・間隔・向きと位置合わせを整える。</summary>
+    void InitSideBySide()
+    {
+        // A new order reopens both sides, so whatever the last order opened is closed first.
+        CloseSideSources();
+        Model.Side.ProblemText = "";
+        var ordered = JobsInJoinOrder();
+        _sideLeftJob = ordered[0];
+        _sideRightJob = ordered[1];
+        _sideLeftJobIndex = _jobs.IndexOf(_sideLeftJob);
+        _sideRightJobIndex = _jobs.IndexOf(_sideRightJob);
+        try
+        {
+            _sideLeftSource = OpenSource(_sideLeftJob);
+            _sideRightSource = OpenSource(_sideRightJob);
+        }
+        catch (Exception ex)
+        {
+            CloseSideSources();
+            Model.Side.ProblemText = Loc.S("Convert_SideOpenFailed");
+            _services?.Operations.Add("左右に並べる：開けなかった " + ex.GetType().Name);
+            return;
+        }
+
+        var leftLocations = _sideLeftJob.SliceLocations;
+        var rightLocations = _sideRightJob.SliceLocations;
+        _sideLeftSpacing = SideBySide.SpacingOf(leftLocations, out _);
+        _sideRightSpacing = SideBySide.SpacingOf(rightLocations, out _);
+        // The right side follows the left through space: when their positions run opposite ways
+        // along the frames, the right side is played backwards.
+        _sideRightDirection = SideBySide.DirectionOf(leftLocations) * SideBySide.DirectionOf(rightLocations);
+        _sideSameStudy = _sideLeftJob.StudyUid is not null && _sideLeftJob.StudyUid == _sideRightJob.StudyUid;
+
+        // The spacing is a choice only when both sides have one and they differ.
+        var side = Model.Side;
+        if (_sideLeftSpacing is { } l && _sideRightSpacing is { } r && l != r)
+        {
+            side.SpacingTitleText = Loc.S("Convert_SideSpacingTitle");
+            side.CoarseLabel = Loc.F("Convert_SideCoarse", Mm(Math.Max(l, r)));
+            side.FineLabel = Loc.F("Convert_SideFine", Mm(Math.Min(l, r)));
+            side.ShowSpacingChoice = true;
+        }
+        else side.ShowSpacingChoice = false;
+
+        // SetRanges raises both indices, and the handlers in WireSideBySide draw both sides.
+        var (leftMin, leftMax) = AllowedRange(_sideLeftJob, _sideLeftSource.FrameCount);
+        var (rightMin, rightMax) = AllowedRange(_sideRightJob, _sideRightSource.FrameCount);
+        side.SetRanges(leftMin, leftMax, _sideLeftSource.FrameCount, rightMin, rightMax, _sideRightSource.FrameCount);
+        // Slice positions are compared only within one study, where both series share the
+        // patient's coordinates.
+        side.CanAutoAlign = _sideSameStudy
+            && leftLocations is not null && leftLocations.Any(v => v.HasValue)
+            && rightLocations is not null && rightLocations.Any(v => v.HasValue);
+        if (side.IsAuto) AlignRight();
+        else UpdateAlignNote();
+        UpdateSideSize();
+        UpdateTemporalNote();
+    }
+
+    /// <summary>いまの入力と速さで左右に並べたときの、時間の合わせ方の説明を書く。</summary>
+    void UpdateSideTemporalNoteCore()
+    {
+        if (CurrentSideInputs() is not var (left, right))
+        {
+            Model.Side.TemporalNoteText = "";
+            return;
+        }
+        var plan = SideBySide.Plan(left, right, Model.Side.Step, Model.Side.End, Speed);
+        Model.Side.TemporalNoteText = VideoExporter.DescribeSideBySideSpeed(Speed, plan);
     }
 
     static string SideLabel(ConvertJob job) => string.IsNullOrWhiteSpace(job.OriginalName) ? job.Title : job.OriginalName;
