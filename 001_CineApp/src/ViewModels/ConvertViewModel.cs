@@ -64,7 +64,7 @@ namespace Cine.App.ViewModels {
 
         public ConvertViewModel() {
             SizeOptions = new ObservableCollection<SizeOptionVm>{
-                new() { Tier = VideoSizeTier.Highest, Label = Loc.S("Convert_SizeHigh"), ShortLabel = Loc.S("Convert_SizeHighShort") },
+                new() { Tier = VideoSizeTier.HighQuality, Label = Loc.S("Convert_SizeHigh"), ShortLabel = Loc.S("Convert_SizeHighShort") },
                 new() { Tier = VideoSizeTier.Standard, Label = Loc.S("Convert_SizeStandard"), ShortLabel = Loc.S("Convert_SizeStandardShort") },
                 new() { Tier = VideoSizeTier.Light, Label = Loc.S("Convert_SizeLight"), ShortLabel = Loc.S("Convert_SizeLightShort") },
                 new() { Tier = VideoSizeTier.Lightest, Label = Loc.S("Convert_SizeLightest"), ShortLabel = Loc.S("Convert_SizeLightestShort") },

@@ -185,7 +185,7 @@ public sealed class SideBySideViewModel : Notifier
         set { if (value && _holdLast) { _holdLast = false; Raise(nameof(IsHoldLast)); Raise(nameof(IsStopShorter)); } }
     }
 
-    public SideBySideEnd End => _holdLast ? SideBySideEnd.HoldLast : SideBySideEnd.StopShorter;
+    public SideBySideEnd End => _holdLast ? SideBySideEnd.HoldLast : SideBySideEnd.StopAtShorter;
 
     public string SizeText { get => _sizeText; set => Set(ref _sizeText, value); }
 

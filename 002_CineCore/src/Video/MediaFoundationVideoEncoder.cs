@@ -134,21 +134,113 @@ internal interface IMFTransform
     [MethodImpl(MethodImplOptions.PreserveSig)] int Reserved_23();
 }
 
+/// <summary>
+/// The thirty IMFAttributes slots in SDK order (GetItem … CopyAllItems). Nothing calls them through
+/// this interface yet, so all are placeholders.
+/// </summary>
+[ComImport]
+[Guid("2cd2d921-c447-44a7-a13c-4adabfc247e3")]
+[InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+internal interface IMFAttributes
+{
+    [MethodImpl(MethodImplOptions.PreserveSig)] int Attr_01();
+    [MethodImpl(MethodImplOptions.PreserveSig)] int Attr_02();
+    [MethodImpl(MethodImplOptions.PreserveSig)] int Attr_03();
+    [MethodImpl(MethodImplOptions.PreserveSig)] int Attr_04();
+    [MethodImpl(MethodImplOptions.PreserveSig)] int Attr_05();
+    [MethodImpl(MethodImplOptions.PreserveSig)] int Attr_06();
+    [MethodImpl(MethodImplOptions.PreserveSig)] int Attr_07();
+    [MethodImpl(MethodImplOptions.PreserveSig)] int Attr_08();
+    [MethodImpl(MethodImplOptions.PreserveSig)] int Attr_09();
+    [MethodImpl(MethodImplOptions.PreserveSig)] int Attr_10();
+    [MethodImpl(MethodImplOptions.PreserveSig)] int Attr_11();
+    [MethodImpl(MethodImplOptions.PreserveSig)] int Attr_12();
+    [MethodImpl(MethodImplOptions.PreserveSig)] int Attr_13();
+    [MethodImpl(MethodImplOptions.PreserveSig)] int Attr_14();
+    [MethodImpl(MethodImplOptions.PreserveSig)] int Attr_15();
+    [MethodImpl(MethodImplOptions.PreserveSig)] int Attr_16();
+    [MethodImpl(MethodImplOptions.PreserveSig)] int Attr_17();
+    [MethodImpl(MethodImplOptions.PreserveSig)] int Attr_18();
+    [MethodImpl(MethodImplOptions.PreserveSig)] int Attr_19();
+    [MethodImpl(MethodImplOptions.PreserveSig)] int Attr_20();
+    [MethodImpl(MethodImplOptions.PreserveSig)] int Attr_21();
+    [MethodImpl(MethodImplOptions.PreserveSig)] int Attr_22();
+    [MethodImpl(MethodImplOptions.PreserveSig)] int Attr_23();
+    [MethodImpl(MethodImplOptions.PreserveSig)] int Attr_24();
+    [MethodImpl(MethodImplOptions.PreserveSig)] int Attr_25();
+    [MethodImpl(MethodImplOptions.PreserveSig)] int Attr_26();
+    [MethodImpl(MethodImplOptions.PreserveSig)] int Attr_27();
+    [MethodImpl(MethodImplOptions.PreserveSig)] int Attr_28();
+    [MethodImpl(MethodImplOptions.PreserveSig)] int Attr_29();
+    [MethodImpl(MethodImplOptions.PreserveSig)] int Attr_30();
+}
+
+/// <summary>
+/// A managed ComImport interface does not inherit its base's slots, so the thirty IMFAttributes
+/// slots are repeated here. Mp4Writer calls SetUINT32 (19), SetUINT64 (20) and SetGUID (22).
+/// </summary>
+[ComImport]
+[Guid("44ae0fa8-ea31-4109-8d2e-4cae4997c555")]
+[InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+internal interface IMFMediaType
+{
+    [MethodImpl(MethodImplOptions.PreserveSig)] int Attr_01();
+    [MethodImpl(MethodImplOptions.PreserveSig)] int Attr_02();
+    [MethodImpl(MethodImplOptions.PreserveSig)] int Attr_03();
+    [MethodImpl(MethodImplOptions.PreserveSig)] int Attr_04();
+    [MethodImpl(MethodImplOptions.PreserveSig)] int Attr_05();
+    [MethodImpl(MethodImplOptions.PreserveSig)] int Attr_06();
+    [MethodImpl(MethodImplOptions.PreserveSig)] int Attr_07();
+    [MethodImpl(MethodImplOptions.PreserveSig)] int Attr_08();
+    [MethodImpl(MethodImplOptions.PreserveSig)] int Attr_09();
+    [MethodImpl(MethodImplOptions.PreserveSig)] int Attr_10();
+    [MethodImpl(MethodImplOptions.PreserveSig)] int Attr_11();
+    [MethodImpl(MethodImplOptions.PreserveSig)] int Attr_12();
+    [MethodImpl(MethodImplOptions.PreserveSig)] int Attr_13();
+    [MethodImpl(MethodImplOptions.PreserveSig)] int Attr_14();
+    [MethodImpl(MethodImplOptions.PreserveSig)] int Attr_15();
+    [MethodImpl(MethodImplOptions.PreserveSig)] int Attr_16();
+    [MethodImpl(MethodImplOptions.PreserveSig)] int Attr_17();
+    [MethodImpl(MethodImplOptions.PreserveSig)] int Attr_18();
+    [MethodImpl(MethodImplOptions.PreserveSig)] int SetUINT32([In, MarshalAs(UnmanagedType.LPStruct)] Guid guidKey, uint unValue);
+    [MethodImpl(MethodImplOptions.PreserveSig)] int SetUINT64([In, MarshalAs(UnmanagedType.LPStruct)] Guid guidKey, ulong unValue);
+    [MethodImpl(MethodImplOptions.PreserveSig)] int Attr_21();
+    [MethodImpl(MethodImplOptions.PreserveSig)] int SetGUID([In, MarshalAs(UnmanagedType.LPStruct)] Guid guidKey, [In, MarshalAs(UnmanagedType.LPStruct)] Guid guidValue);
+    [MethodImpl(MethodImplOptions.PreserveSig)] int Attr_23();
+    [MethodImpl(MethodImplOptions.PreserveSig)] int Attr_24();
+    [MethodImpl(MethodImplOptions.PreserveSig)] int Attr_25();
+    [MethodImpl(MethodImplOptions.PreserveSig)] int Attr_26();
+    [MethodImpl(MethodImplOptions.PreserveSig)] int Attr_27();
+    [MethodImpl(MethodImplOptions.PreserveSig)] int Attr_28();
+    [MethodImpl(MethodImplOptions.PreserveSig)] int Attr_29();
+    [MethodImpl(MethodImplOptions.PreserveSig)] int Attr_30();
+
+    // IMFMediaType（未使用）: GetMajorType, IsCompressedFormat, IsEqual, GetRepresentation, FreeRepresentation
+    [MethodImpl(MethodImplOptions.PreserveSig)] int Type_31();
+    [MethodImpl(MethodImplOptions.PreserveSig)] int Type_32();
+    [MethodImpl(MethodImplOptions.PreserveSig)] int Type_33();
+    [MethodImpl(MethodImplOptions.PreserveSig)] int Type_34();
+    [MethodImpl(MethodImplOptions.PreserveSig)] int Type_35();
+}
+
+/// <summary>
+/// A block of memory for one sample. Lock gives the start of the memory, which stays valid until
+/// Unlock; SetCurrentLength then says how many bytes hold data.
+/// </summary>
+[ComImport]
+[Guid("045fa593-8799-42b8-bc8d-8968c6453507")]
+[InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+internal interface IMFMediaBuffer
+{
+    [MethodImpl(MethodImplOptions.PreserveSig)] int Lock(out nint ppbBuffer, out int pcbMaxLength, out int pcbCurrentLength);
+    [MethodImpl(MethodImplOptions.PreserveSig)] int Unlock();
+    [MethodImpl(MethodImplOptions.PreserveSig)] int GetCurrentLength(out int pcbCurrentLength);
+    [MethodImpl(MethodImplOptions.PreserveSig)] int SetCurrentLength(int cbCurrentLength);
+    [MethodImpl(MethodImplOptions.PreserveSig)] int GetMaxLength(out int pcbMaxLength);
+}
+
 public enum SideBySideEnd { HoldLast, StopAtShorter }
 public enum SideBySideStep { Coarse, Fine }
-
-/// <summary>動画の出力形式（MP4 / GIF / PNG シーケンス / JPEG シーケンス）</summary>
-public enum VideoFormat
-{
-    /// <summary>動画（MP4）</summary>
-    Mp4,
-    /// <summary>GIF アニメ（単一ファイル）</summary>
-    Gif,
-    /// <summary>静止画連番（PNG 形式）</summary>
-    Png,
-    /// <summary>静止画連番（JPEG 形式）</summary>
-    Jpeg,
-}
 
 /// <summary>動画品質プリセット（ビットレート決定用）。</summary>
 public enum VideoQuality

@@ -193,7 +193,7 @@ public static class SideBySide
             var rightSpacing = right.SpacingMm!.Value;
 
             // 整合先 = 大きい間隔（既定）/小さい間隔。
-            var pitch = step == SideBySideStep.Max
+            var pitch = step == SideBySideStep.Coarse
                 ? Math.Max(leftSpacing, rightSpacing)
                 : Math.Min(leftSpacing, rightSpacing);
             stepMm = pitch;
@@ -228,8 +228,8 @@ public static class SideBySide
             rightLength = Math.Max(1, (int)Math.Round(right.Available * fps / rightFps, MidpointRounding.AwayFromZero));
         }
 
-        // With the Max end, the shorter side stops at its last frame through the clamp in Index.
-        var side = end == SideBySideEnd.Max ? Math.Max(leftLength, rightLength) : Math.Min(leftLength, rightLength);
+        // With HoldLast, the shorter side stops at its last frame through the clamp in Index.
+        var side = end == SideBySideEnd.HoldLast ? Math.Max(leftLength, rightLength) : Math.Min(leftLength, rightLength);
 
         var frames = new List<(int Left, int Right)>(side);
         for (var k = 0; k < side; k++)
