@@ -1,0 +1,119 @@
+using Cine.Core.Diagnostics;
+using Cine.Core.Dicom;
+using Cine.Core.Imaging;
+using Cine.Core.Video;
+
+namespace Cine.Tests;
+
+public sealed class ExportTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("cine-export-").FullName;
+
+    public void Dispose() => Directory.Delete(_dir, recursive: true);
+
+    private sealed class Frames(int count, int width, int height, double fps) : IFrameSource
+    {
+        public int FrameCount => count;
+        public FrameRate Rate => new(fps, "test");
+        public PixelFrame GetFrame(int index) => MaskTests.Gradient(width, height);
+        public GrayscaleWindow? WindowOverride { get; set; }
+        public DataStructureSnapshot Snapshot => throw new NotSupportedException();
+        public void Dispose() { }
+    }
+
+    /// <summary>Screen size, and per image the delay of the graphic control block before it.</summary>
+    private static (int Width, int Height, List<int> Delays) ReadGif(string path)
+    {
+        var b = File.ReadAllBytes(path);
+        Assert.Equal("GIF89a", System.Text.Encoding.ASCII.GetString(b, 0, 6));
+        var delays = new List<int>();
+        var pos = 13 + ((b[10] & 0x80) != 0 ? 3 << ((b[10] & 7) + 1) : 0);
+        var delay = -1;
+        while (b[pos] != 0x3B)
+        {
+            if (b[pos] == 0x21)
+            {
+                if (b[pos + 1] == 0xF9) delay = b[pos + 4] | b[pos + 5] << 8;
+                pos += 2;
+            }
+            else
+            {
+                Assert.Equal(0x2C, b[pos]);
+                delays.Add(delay);
+                var local = b[pos + 9];
+                pos += 10 + ((local & 0x80) != 0 ? 3 << ((local & 7) + 1) : 0) + 1;   // + LZW code size
+            }
+            while (b[pos] != 0) pos += b[pos] + 1;   // data sub-blocks
+            pos++;
+        }
+        return (b[6] | b[7] << 8, b[8] | b[9] << 8, delays);
+    }
+
+    [Theory]
+    [InlineData(10.0, 10, false)]
+    [InlineData(60.0, 2, true)]    // above 50 fps: held at 2/100 s, with a note
+    public void ExportsAGifWithTheCroppedSizeAndDelay(double fps, int delay, bool note)
+    {
+        var path = Path.Combine(_dir, "out.gif");
+        var crop = new MaskRect(0.25, 0, 0.5, 0.5);
+        var result = VideoExporter.Export(new Frames(6, 40, 20, fps), path, new ExportOptions
+        {
+            Format = VideoFormat.Gif,
+            Watermark = false,
+            StartFrame = 1,
+            Masks = new MaskSet { Crop = crop },
+        });
+
+        var (width, height, delays) = ReadGif(path);
+        Assert.Equal(FrameCropper.SizeAfter(40, 20, crop), (width, height));
+        Assert.Equal(Enumerable.Repeat(delay, 5), delays);
+        Assert.Equal(delay, result.GifDelayHundredths);
+        Assert.Equal(note, result.Warning is not null);
+    }
+
+    [Fact]
+    public void JoinRepeatsTheFramesOfSlowerParts()
+    {
+        var plan = VideoExporter.PlanJoin([(3, 15), (2, 30)]);
+        Assert.Equal(30, plan.Fps);
+        Assert.Equal([6, 2], plan.PartFrameCounts);
+        Assert.Equal([(0, 0), (0, 0), (0, 1), (0, 1), (0, 2), (0, 2), (1, 0), (1, 1)], plan.Frames);
+    }
+
+    [Theory]
+    // 1 mm and 2 mm, the right running backwards from 9 to 6: the coarse step of 2 mm makes the
+    // left skip every other frame at the right's 30 fps; the fine step of 1 mm shows each right
+    // frame twice at the left's 60 fps.
+    [InlineData(1.0, 2.0, SideBySideStep.Coarse, SideBySideEnd.HoldLast, 30, "0,2,4,6,8", "9,8,7,6,6")]
+    [InlineData(1.0, 2.0, SideBySideStep.Fine, SideBySideEnd.StopAtShorter, 60, "0,1,2,3,4,5,6", "9,8,8,7,7,6,6")]
+    // Without spacing the indexes follow time at the faster rate, and the shorter side holds.
+    [InlineData(null, null, SideBySideStep.Coarse, SideBySideEnd.HoldLast, 60, "0,1,2,3,4,5,6,7,8,9", "9,9,8,8,7,7,6,6,6,6")]
+    public void SideBySidePlansAlignedFrames(double? leftMm, double? rightMm, SideBySideStep step, SideBySideEnd end,
+        double fps, string left, string right)
+    {
+        var plan = SideBySide.Plan(new SideInput(0, 0, 9, 60, leftMm), new SideInput(9, 6, 9, 30, rightMm, -1),
+            step, end, PlaybackSpeed.Normal);
+        Assert.Equal(fps, plan.Fps);
+        Assert.Equal(left, string.Join(",", plan.Frames.Select(f => f.Left)));
+        Assert.Equal(right, string.Join(",", plan.Frames.Select(f => f.Right)));
+    }
+
+    [Theory]
+    [InlineData(" A/B 1 ", "2024-01-02", 3, "A_B_1_2024-01-02_S3.gif")]
+    [InlineData("  ", null, null, "case012_00000000_S0.gif")]
+    public void FileNamesFollowTheirRules(string? patient, string? date, int? series, string expected)
+    {
+        Assert.Equal(expected, VideoExporter.BuildFileName(patient, date, series, VideoFormat.Gif, 12));
+        Assert.Equal("x_join3.mp4", VideoExporter.BuildJoinedFileName("x", 3, VideoFormat.Mp4));
+    }
+
+    [Fact]
+    public void UniquePathsCountFromTwo()
+    {
+        var path = Path.Combine(_dir, "a.gif");
+        Assert.Equal(path, VideoExporter.EnsureUniquePath(path));
+        File.WriteAllText(path, "");
+        File.WriteAllText(Path.Combine(_dir, "a (2).gif"), "");
+        Assert.Equal(Path.Combine(_dir, "a (3).gif"), VideoExporter.EnsureUniquePath(path));
+    }
+}
