@@ -15,22 +15,29 @@ public sealed class ExportTests : IDisposable
     {
         public int FrameCount => count;
         public FrameRate Rate => new(fps, "test");
-        public PixelFrame GetFrame(int index) => MaskTests.Gradient(width, height);
+        /// <summary>Colour frames at even indexes, grey ones (B copied to G and R) at odd.</summary>
+        public PixelFrame GetFrame(int index)
+        {
+            var frame = MaskTests.Gradient(width, height);
+            for (var p = 0; index % 2 == 1 && p < frame.Bgra.Length; p += 4) frame.Bgra[p + 1] = frame.Bgra[p + 2] = frame.Bgra[p];
+            return frame;
+        }
         public GrayscaleWindow? WindowOverride { get; set; }
         public DataStructureSnapshot Snapshot => throw new NotSupportedException();
         public void Dispose() { }
     }
 
-    /// <summary>Screen size, and per image the delay of the graphic control block before it.</summary>
-    private static (int Width, int Height, List<int> Delays) ReadGif(string path)
+    /// <summary>Screen size, and per image the delay before it, whether it has its own colour table, and its data.</summary>
+    private static (int Width, int Height, List<(int Delay, bool Local, List<byte> Data)> Images) ReadGif(string path)
     {
         var b = File.ReadAllBytes(path);
         Assert.Equal("GIF89a", System.Text.Encoding.ASCII.GetString(b, 0, 6));
-        var delays = new List<int>();
+        var images = new List<(int, bool, List<byte>)>();
         var pos = 13 + ((b[10] & 0x80) != 0 ? 3 << ((b[10] & 7) + 1) : 0);
         var delay = -1;
         while (b[pos] != 0x3B)
         {
+            var data = new List<byte>();
             if (b[pos] == 0x21)
             {
                 if (b[pos + 1] == 0xF9) delay = b[pos + 4] | b[pos + 5] << 8;
@@ -39,14 +46,46 @@ public sealed class ExportTests : IDisposable
             else
             {
                 Assert.Equal(0x2C, b[pos]);
-                delays.Add(delay);
                 var local = b[pos + 9];
-                pos += 10 + ((local & 0x80) != 0 ? 3 << ((local & 7) + 1) : 0) + 1;   // + LZW code size
+                images.Add((delay, (local & 0x80) != 0, data));
+                pos += 10 + ((local & 0x80) != 0 ? 3 << ((local & 7) + 1) : 0);
+                Assert.Equal(8, b[pos++]);   // LZW minimum code size
             }
-            while (b[pos] != 0) pos += b[pos] + 1;   // data sub-blocks
+            for (; b[pos] != 0; pos += b[pos] + 1) data.AddRange(b.AsSpan(pos + 1, b[pos]));   // sub-blocks
             pos++;
         }
-        return (b[6] | b[7] << 8, b[8] | b[9] << 8, delays);
+        return (b[6] | b[7] << 8, b[8] | b[9] << 8, images);
+    }
+
+    /// <summary>GIF LZW with 8-bit indexes: codes 9 to 12 bits wide, low bits first.</summary>
+    private static List<byte> Decode(List<byte> data)
+    {
+        var output = new List<byte>();
+        var table = new List<byte[]>();
+        byte[]? previous = null;
+        int size = 9, bits = 0, count = 0, pos = 0;
+        while (true)
+        {
+            for (; count < size; count += 8) bits |= data[pos++] << count;
+            var code = bits & ((1 << size) - 1);
+            bits >>= size;
+            count -= size;
+            if (code == 257) return output;
+            if (code == 256)
+            {
+                table = Enumerable.Range(0, 258).Select(i => new[] { (byte)i }).ToList();
+                (size, previous) = (9, null);
+                continue;
+            }
+            var entry = code < table.Count ? table[code] : [.. previous!, previous![0]];
+            if (previous is not null && table.Count < 4096)
+            {
+                table.Add([.. previous, entry[0]]);
+                if (table.Count == 1 << size && size < 12) size++;
+            }
+            output.AddRange(entry);
+            previous = entry;
+        }
     }
 
     [Theory]
@@ -56,7 +95,7 @@ public sealed class ExportTests : IDisposable
     {
         var path = Path.Combine(_dir, "out.gif");
         var crop = new MaskRect(0.25, 0, 0.5, 0.5);
-        var result = VideoExporter.Export(new Frames(6, 40, 20, fps), path, new ExportOptions
+        var result = VideoExporter.Export(new Frames(6, 80, 40, fps), path, new ExportOptions
         {
             Format = VideoFormat.Gif,
             Watermark = false,
@@ -64,11 +103,45 @@ public sealed class ExportTests : IDisposable
             Masks = new MaskSet { Crop = crop },
         });
 
-        var (width, height, delays) = ReadGif(path);
-        Assert.Equal(FrameCropper.SizeAfter(40, 20, crop), (width, height));
-        Assert.Equal(Enumerable.Repeat(delay, 5), delays);
+        var (width, height, images) = ReadGif(path);
+        Assert.Equal(FrameCropper.SizeAfter(80, 40, crop), (width, height));
+        Assert.Equal(Enumerable.Repeat(delay, 5), images.Select(i => i.Delay));
         Assert.Equal(delay, result.GifDelayHundredths);
         Assert.Equal(note, result.Warning is not null);
+        // Frame 1 is grey and uses the grey global table, so its indexes are the pixel values
+        // of the cropped area (columns 20..59, rows 0..19); the colour frames bring their own.
+        Assert.Equal([false, true, false, true, false], images.Select(i => i.Local));
+        var expected = Enumerable.Range(0, 40 * 20).Select(i => (byte)((i / 40 * 80 + 20 + i % 40) % 251));
+        Assert.Equal(expected, Decode(images[0].Data));
+    }
+
+    private sealed class Encoder : IStillImageEncoder
+    {
+        public readonly List<(int Width, int Height)> Sizes = [];
+        public string Name => "test";
+
+        public void Save(PixelFrame frame, string path, StillImageFormat format, int jpegQuality)
+        {
+            Sizes.Add((frame.Width, frame.Height));
+            File.WriteAllBytes(path, [(byte)format]);
+        }
+    }
+
+    [Fact]
+    public void StillExportCountsGreyAndColourFramesAfterTheCrop()
+    {
+        var encoder = new Encoder();
+        var crop = new MaskRect(0, 0.5, 0.5, 0.5);
+        var result = StillExporter.Export(new Frames(3, 40, 20, 10), _dir, "s", new ExportOptions
+        {
+            Format = VideoFormat.Jpeg,
+            Watermark = false,
+            Masks = new MaskSet { Crop = crop },
+        }, encoder);
+
+        Assert.Equal(["s_0001.jpg", "s_0002.jpg", "s_0003.jpg"], result.Paths.Select(Path.GetFileName));
+        Assert.Equal((1, 2), (result.Grayscale, result.Color));
+        Assert.All(encoder.Sizes, s => Assert.Equal((20, 10), s));
     }
 
     [Fact]

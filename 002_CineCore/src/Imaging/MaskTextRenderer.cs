@@ -1,6 +1,5 @@
 namespace Cine.Core.Imaging;
 
-using System.Globalization;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
@@ -29,11 +28,11 @@ public static class MaskTextRenderer
 
         // As in Watermark, a 100 px probe fixes the scale: the outline grows linearly with the
         // font size, so the smaller of the two ratios fits the text in both directions.
-        var probe = Compose(typeface, text, 100).BuildGeometry(new Point(0, 0)).Bounds;
+        var probe = Watermark.Compose(typeface, 100, text).BuildGeometry(new Point(0, 0)).Bounds;
         if (probe.IsEmpty || probe.Width <= 0 || probe.Height <= 0) return;
         var scale = Math.Min(width * FillRatio / probe.Width, height * FillRatio / probe.Height);
 
-        var shape = Compose(typeface, text, 100 * scale).BuildGeometry(new Point(0, 0));
+        var shape = Watermark.Compose(typeface, 100 * scale, text).BuildGeometry(new Point(0, 0));
         var bounds = shape.Bounds;
         shape.Transform = new TranslateTransform(width / 2.0 - (bounds.X + bounds.Width / 2), height / 2.0 - (bounds.Y + bounds.Height / 2));
 
@@ -66,21 +65,5 @@ public static class MaskTextRenderer
                 dest[d + 3] = 255;
             }
         }
-    }
-
-    /// <summary>行を中央揃えにして組版する（文化は固定）。</summary>
-    private static FormattedText Compose(Typeface typeface, string text, double fontSize)
-    {
-        var formatted = new FormattedText(
-            text,
-            CultureInfo.GetCultureInfo("ja-JP"),
-            FlowDirection.LeftToRight,
-            typeface,
-            fontSize,
-            Brushes.White,
-            1.0);
-        formatted.MaxTextWidth = Math.Ceiling(formatted.Width) + 2;
-        formatted.TextAlignment = TextAlignment.Center;
-        return formatted;
     }
 }

@@ -141,14 +141,14 @@ public sealed class Watermark
     }
 
     /// <summary>
-    /// 輪郭を組版する。いつも同じ組み方で作る。
+    /// 輪郭を組版する。いつも同じ組み方で作る（マスクの文字も同じ組み方）。
     /// </summary>
-    private static FormattedText Compose(Typeface typeface, double fontSize)
+    internal static FormattedText Compose(Typeface typeface, double fontSize, string caption = Text)
     {
         // A fixed culture keeps the layout, and so the size search, independent of the current
         // thread culture.
         var text = new FormattedText(
-            Text,
+            caption,
             CultureInfo.GetCultureInfo("ja-JP"),
             FlowDirection.LeftToRight,
             typeface,
