@@ -154,10 +154,8 @@ public sealed class ExportTests : IDisposable
     }
 
     [Theory]
-    // 1 mm and 2 mm, the right running backwards from 9 to 6: the coarse step of 2 mm makes the
-    // left skip every other frame at the right's 30 fps; the fine step of 1 mm shows each right
-    // frame twice at the left's 60 fps.
-    [InlineData(1.0, 2.0, SideBySideStep.Coarse, SideBySideEnd.HoldLast, 30, "0,2,4,6,8", "9,8,7,6,6")]
+    // 1 mm and 2 mm, the right running backwards from 9 to 6: the fine step of 1 mm shows each
+    // right frame twice at the left's 60 fps (the coarse step: SideBySideAlignTests).
     [InlineData(1.0, 2.0, SideBySideStep.Fine, SideBySideEnd.StopAtShorter, 60, "0,1,2,3,4,5,6", "9,8,8,7,7,6,6")]
     // Without spacing the indexes follow time at the faster rate, and the shorter side holds.
     [InlineData(null, null, SideBySideStep.Coarse, SideBySideEnd.HoldLast, 60, "0,1,2,3,4,5,6,7,8,9", "9,9,8,8,7,7,6,6,6,6")]
