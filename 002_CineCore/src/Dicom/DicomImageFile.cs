@@ -214,8 +214,9 @@ public sealed class DicomImageFile : IDisposable
 				{
 					var rle = RleDecoder.Decode(_encodedFrames![index],
 						Pixels.Rows, Pixels.Columns, Pixels.SamplesPerPixel, Pixels.BitsAllocated);
-					// Decoded RLE and JPEG Lossless frames are converted with firstMapped 0.
-					var windowPixels = Pixels.WithWindow(WindowOverride, firstMapped: 0);
+					// Decoded RLE and JPEG Lossless frames are converted with firstMapped 0; RLE comes out
+					// with its colour planes interleaved, so it is read as PlanarConfiguration 0.
+					var windowPixels = Pixels.WithWindow(WindowOverride, firstMapped: 0) with { PlanarConfiguration = 0 };
 					return NativeFrameConverter.Convert(rle, windowPixels);
 				}
 			case PixelEncoding.JpegLossless:
