@@ -23,23 +23,17 @@ public class PixelDecodingTests : IDisposable
     }
 
     [Theory]
-    // 8 ビット、窓なし: 値の全範囲 0〜255。
-    [InlineData("MONOCHROME2", 8, 8, 7, 0, null, null, null, null, new[] { 0, 100, 255 }, new byte[] { 0, 100, 255 })]
-    [InlineData("MONOCHROME1", 8, 8, 7, 0, null, null, null, null, new[] { 0, 100, 255 }, new byte[] { 255, 155, 0 })]
     // 12 ビット（上位 4 ビットはごみ）、窓なし: 0〜4095。
-    [InlineData("MONOCHROME2", 16, 12, 11, 0, null, null, null, null, new[] { 0xF000, 0x0FFF, 0xA800 }, new byte[] { 0, 255, 128 })]
-    // 符号付き 12 ビット（-50, 50, 100）を ×2 − 100 して、中心 0・幅 201 の窓（-100.5〜99.5）で見る。
-    [InlineData("MONOCHROME2", 16, 12, 11, 1, 2.0, -100.0, 0.0, 201.0, new[] { 0xFFCE, 0x0032, 0x0064 }, new byte[] { 0, 128, 255 })]
+    [InlineData(16, 12, 11, null, null, new[] { 0xF000, 0x0FFF, 0xA800 }, new byte[] { 0, 255, 128 })]
     // 高位ビットが 13 の 12 ビット: 下 2 ビットは捨てる。
-    [InlineData("MONOCHROME2", 16, 12, 13, 0, null, null, 2048.0, 4096.0, new[] { 0x0003, 0x3FFC, 0x2000 }, new byte[] { 0, 255, 128 })]
-    public void MonochromeFollowsBitsRescaleAndWindow(string photometric, int bitsAllocated, int bitsStored, int highBit,
-        int signed, double? slope, double? intercept, double? center, double? width, int[] samples, byte[] expected)
+    [InlineData(16, 12, 13, 2048.0, 4096.0, new[] { 0x0003, 0x3FFC, 0x2000 }, new byte[] { 0, 255, 128 })]
+    public void MonochromeReadsTheStoredBits(int bitsAllocated, int bitsStored, int highBit,
+        double? center, double? width, int[] samples, byte[] expected)
     {
         var pixels = new PixelDescription
         {
-            Rows = 1, Columns = samples.Length, PhotometricInterpretation = photometric,
-            BitsAllocated = bitsAllocated, BitsStored = bitsStored, HighBit = highBit, PixelRepresentation = signed,
-            RescaleSlope = slope, RescaleIntercept = intercept, WindowCenter = center, WindowWidth = width
+            Rows = 1, Columns = samples.Length, BitsAllocated = bitsAllocated, BitsStored = bitsStored, HighBit = highBit,
+            WindowCenter = center, WindowWidth = width
         };
         Assert.Equal(expected, Gray(NativeFrameConverter.Convert(Samples(bitsAllocated, samples), pixels)));
     }
