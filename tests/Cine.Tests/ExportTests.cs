@@ -1,7 +1,7 @@
-using Cine.Core.Diagnostics;
 using Cine.Core.Dicom;
 using Cine.Core.Imaging;
 using Cine.Core.Video;
+using FellowOakDicom;
 
 namespace Cine.Tests;
 
@@ -11,20 +11,29 @@ public sealed class ExportTests : IDisposable
 
     public void Dispose() => Directory.Delete(_dir, recursive: true);
 
-    private sealed class Frames(int count, int width, int height, double fps) : IFrameSource
+    /// <summary>
+    /// A DICOM file of 6 RGB frames, 80×40: the odd frames grey (every sample the pixel number mod
+    /// 251), the even ones in colour.
+    /// </summary>
+    private MultiFrameSource Series(string frameTimeMs)
     {
-        public int FrameCount => count;
-        public FrameRate Rate => new(fps, "test");
-        /// <summary>Colour frames at even indexes, grey ones (B copied to G and R) at odd.</summary>
-        public PixelFrame GetFrame(int index)
+        var data = new byte[6 * 3200 * 3];
+        for (var i = 0; i < 6 * 3200; i++)
         {
-            var frame = MaskTests.Gradient(width, height);
-            for (var p = 0; index % 2 == 1 && p < frame.Bgra.Length; p += 4) frame.Bgra[p + 1] = frame.Bgra[p + 2] = frame.Bgra[p];
-            return frame;
+            var (grey, p) = (i / 3200 % 2 == 1, i % 3200);
+            data[i * 3] = (byte)(p % 251);
+            data[i * 3 + 1] = (byte)(grey ? p % 251 : p / 7);
+            data[i * 3 + 2] = (byte)(grey ? p % 251 : 3 * p);
         }
-        public GrayscaleWindow? WindowOverride { get; set; }
-        public DataStructureSnapshot Snapshot => throw new NotSupportedException();
-        public void Dispose() { }
+        var path = new TestDicom()
+            .Add(DicomTag.PhotometricInterpretation, "CS", "RGB")
+            .Add(DicomTag.Rows, "US", 40).Add(DicomTag.Columns, "US", 80)
+            .Add(DicomTag.SamplesPerPixel, "US", 3).Add(DicomTag.PlanarConfiguration, "US", 0)
+            .Add(DicomTag.NumberOfFrames, "IS", "6").Add(DicomTag.FrameTime, "DS", frameTimeMs)
+            .Add(DicomTag.BitsAllocated, "US", 8).Add(DicomTag.BitsStored, "US", 8).Add(DicomTag.HighBit, "US", 7)
+            .Add(DicomTag.PixelData, "OB", data)
+            .Write(Path.Combine(_dir, "series.dcm"));
+        return new MultiFrameSource(DicomImageFile.Open(path), copyValues: true);
     }
 
     /// <summary>Screen size, and per image the delay before it, whether it has its own colour table, and its data.</summary>
@@ -89,13 +98,14 @@ public sealed class ExportTests : IDisposable
     }
 
     [Theory]
-    [InlineData(10.0, 10, false)]
-    [InlineData(60.0, 2, true)]    // above 50 fps: held at 2/100 s, with a note
-    public void ExportsAGifWithTheCroppedSizeAndDelay(double fps, int delay, bool note)
+    [InlineData("100", 10, false)]
+    [InlineData("16.667", 2, true)]    // 60 fps, above 50: held at 2/100 s, with a note
+    public void ExportsAGifWithTheCroppedSizeAndDelay(string frameTimeMs, int delay, bool note)
     {
         var path = Path.Combine(_dir, "out.gif");
         var crop = new MaskRect(0.25, 0, 0.5, 0.5);
-        var result = VideoExporter.Export(new Frames(6, 80, 40, fps), path, new ExportOptions
+        using var source = Series(frameTimeMs);
+        var result = VideoExporter.Export(source, path, new ExportOptions
         {
             Format = VideoFormat.Gif,
             Watermark = false,
@@ -132,16 +142,18 @@ public sealed class ExportTests : IDisposable
     {
         var encoder = new Encoder();
         var crop = new MaskRect(0, 0.5, 0.5, 0.5);
-        var result = StillExporter.Export(new Frames(3, 40, 20, 10), _dir, "s", new ExportOptions
+        using var source = Series("100");
+        var result = StillExporter.Export(source, _dir, "s", new ExportOptions
         {
             Format = VideoFormat.Jpeg,
             Watermark = false,
+            EndFrame = 2,
             Masks = new MaskSet { Crop = crop },
         }, encoder);
 
         Assert.Equal(["s_0001.jpg", "s_0002.jpg", "s_0003.jpg"], result.Paths.Select(Path.GetFileName));
         Assert.Equal((1, 2), (result.Grayscale, result.Color));
-        Assert.All(encoder.Sizes, s => Assert.Equal((20, 10), s));
+        Assert.All(encoder.Sizes, s => Assert.Equal((40, 20), s));
     }
 
     [Fact]

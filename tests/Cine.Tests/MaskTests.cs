@@ -5,7 +5,7 @@ namespace Cine.Tests;
 public class MaskTests
 {
     /// <summary>A frame whose every pixel differs, so a wrongly placed fill or copy shows.</summary>
-    internal static PixelFrame Gradient(int width, int height)
+    private static PixelFrame Gradient(int width, int height)
     {
         var frame = new PixelFrame(width, height);
         for (var i = 0; i < width * height; i++)
