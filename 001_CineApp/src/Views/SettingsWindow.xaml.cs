@@ -53,8 +53,8 @@ public partial class SettingsWindow : Window
         try
         {
             Model.StorageText = Loc.F("Settings_StorageUsed", AppServices.FormatBytes(_services.GetStorageBytes()));
-            var studies = _services.Library.GetStudies(LibraryStore.StudyListSort.StudyDateDescending);
-            Model.StorageCounts = Loc.F("Settings_Storage_Counts", studies.Count, studies.Sum(s => s.Series.Count));
+            var (studies, series) = _services.Library.CountStudiesAndSeries();
+            Model.StorageCounts = Loc.F("Settings_Storage_Counts", studies, series);
             Model.TemplateCount = _services.MaskTemplates.CountTemplates();
             Model.GenericTemplateCount = _services.MaskTemplates.CountGenericTemplates();
             var status = _services.License.GetStatus();
@@ -80,16 +80,11 @@ public partial class SettingsWindow : Window
             return;
         try
         {
-            var paths = new List<string>();
-            int studies = 0;
-            foreach (var study in _services.Library.GetStudies(LibraryStore.StudyListSort.StudyDateDescending))
-            {
-                paths.AddRange(_services.Library.DeleteStudy(study.StudyUid).FilePaths);
-                studies++;
-            }
+            var removed = _services.Library.Clear();
+            int studies = removed.Studies;
             LibraryCleared = true;
             // Only copies under the work directory are deleted; source files elsewhere stay.
-            var files = WorkAreaCleaner.DeleteFilesUnder(paths, AppServices.WorkDirectory);
+            var files = WorkAreaCleaner.DeleteFilesUnder(removed.FilePaths, AppServices.WorkDirectory);
             if (files.Complete)
                 _services.Operations.Add($"一覧をすべて消した（検査 {studies}・作業領域のコピー {files.Deleted} 件）");
             else
