@@ -1,4 +1,5 @@
 using System.Runtime.CompilerServices;
+using System.Security.Cryptography;
 using Cine.App;
 using Cine.App.Diagnostics;
 using Cine.App.Import;
@@ -226,6 +227,20 @@ public sealed class AppTests : IDisposable
         Assert.True(model.WillOverwrite);
         Assert.True(model.TryApply(out var name));
         Assert.Equal("Left", name);
+    }
+
+    [Fact]
+    public void LicenceCodesOnePerLineActivateAlsoWhenTypedWithSpaces()
+    {
+        // The licence window splits the box and activates each part, as here.
+        string[] codes = [LicenseCode.Generate(RandomNumberGenerator.Create()), LicenseCode.Generate(RandomNumberGenerator.Create())];
+        var registry = new MemoryStream();
+        CodeRegistry.Write(registry, codes.Select(c => (c, LicenseKind.Ticket30)));
+        registry.Position = 0;
+        var manager = new LicenseManager(_services.Database, CodeRegistry.Load(registry));
+        string typed = string.Join("　", codes[0].Chunk(4).Select(g => new string(g))) + "\r\n\r\n " + LicenseCode.Format(codes[1]);
+
+        Assert.Equal([true, true], LicenseViewModel.SplitCodes(typed).Select(c => manager.Activate(c).Success));
     }
 
     [Fact]

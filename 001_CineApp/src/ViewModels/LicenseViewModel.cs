@@ -51,8 +51,9 @@ public sealed class LicenseViewModel : Notifier
         status.ExpiresAt is { } at && !status.IsUnlimited ? at.ToString("yyyy/MM/dd", CultureInfo.InvariantCulture) : "";
 
     /// <summary>
-    /// 入力をコードごとに分ける。改行・空白のどれでも区切り、空は捨てる。
+    /// 入力をコードごとに分ける。1 行に 1 つ、空の行は捨てる（行の中の空白はコードの区切りとして
+    /// LicenseCode が読み飛ばす）。
     /// </summary>
     public static IReadOnlyList<string> SplitCodes(string input) =>
-        (input ?? "").Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries);
+        (input ?? "").Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
 }
