@@ -65,8 +65,12 @@ public partial class ProgressWindow : Window
         Close();
     }
 
-    /// <summary>E2E/引数用: 任意の場面を表示する。</summary>
-    internal void ShowStateForShot(ImportProgress progress) => Report(progress);
+    /// <summary>E2E/引数用: 任意の場面を表示する。見本には待つ取り込みが無いので、撮ったあと閉じられる。</summary>
+    internal void ShowStateForShot(ImportProgress progress)
+    {
+        _finished = true;
+        Report(progress);
+    }
 
     private void RequestCancel()
     {
