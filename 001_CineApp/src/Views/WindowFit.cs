@@ -26,12 +26,13 @@ public static class WindowFit
 
     private static void MoveInside(Window window)
     {
-        // A window placed by hand (Manual, as the screenshot runner does off screen) keeps its
-        // place; only the size cap applies to it.
-        if (window.WindowStartupLocation == WindowStartupLocation.Manual
-            || window.WindowState != WindowState.Normal
-            || double.IsNaN(window.Left) || double.IsNaN(window.Top)) return;
+        // WorkArea is the primary screen's. A window whose centre lies off it sits on another
+        // screen (or off screen, as the screenshot runner places it) and keeps its place; only
+        // the size cap applies to it.
         var area = SystemParameters.WorkArea;
+        if (window.WindowState != WindowState.Normal
+            || double.IsNaN(window.Left) || double.IsNaN(window.Top)
+            || !area.Contains(window.Left + window.ActualWidth / 2, window.Top + window.ActualHeight / 2)) return;
         // The right and bottom edges are pulled in first, then the left and top win, so a window
         // larger than the area keeps its title bar and left edge on screen.
         if (window.Left + window.ActualWidth > area.Right) window.Left = area.Right - window.ActualWidth;
