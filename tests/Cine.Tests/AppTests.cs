@@ -207,6 +207,16 @@ public sealed class AppTests : IDisposable
         Assert.Equal(Loc.F("TimeRange_EndPrefix", Loc.F("TimeRange_BadFormat", "0:xx")), model.ErrorText);
     }
 
+    [Fact]
+    public void MaskReviewCountsOnlyFramesInTheNarrowedRange()
+    {
+        var model = new MaskViewModel { FrameCount = 10 };
+        for (int i = 0; i < 7; i++) model.FrameIndex = i;
+        model.SetReviewRange(new FrameRange(5, 9));
+        Assert.Equal(2, model.ReviewedCount);
+        Assert.False(model.CanProceed);
+    }
+
     [Theory]
     [InlineData("", "TemplateName_Empty")]
     [InlineData("   ", "TemplateName_Empty")]
@@ -251,10 +261,11 @@ public sealed class AppTests : IDisposable
         try
         {
             _services.Operations.Add(@"開いた D:\患者\Doe^Jane\1.2.392.200036.9116.2.6.1.48.1215\IM0001");
+            _services.Operations.Add(@"書き出し先 C:\Users\Jane Doe\Desktop");
             var error = new InvalidDataException(@"読めない: C:\Users\Doe\1.2.392.200036.9116.2.6.1.48.1215.dcm");
             var data = new DataStructureSnapshot { Modality = "XA", SeriesKey = UidHasher.Short("1.2.3.4.5.6") };
 
-            string? path = ProblemReporter.WriteFallbackFile(error, data, _services, null);
+            string? path = ProblemReporter.WriteFallbackFile(error, data, _services, [new("出力先", @"\\server\Jane Doe\out")]);
 
             Assert.Equal(AppServices.LogDirectory, Path.GetDirectoryName(path));
             string text = File.ReadAllText(path!);

@@ -19,5 +19,6 @@ public class FileNameDateTests
     [InlineData("20240315256000.mp4")]      // impossible time drops the run
     [InlineData("20300101.mp4")]            // after next year
     [InlineData("clip.mp4")]
+    [InlineData("IMG_２０２４０３１５１４３０.jpg")] // full-width digits are not read
     public void RefusesWhatIsNotOneDate(string name) => Assert.Null(FileNameDate.Parse(name, Today));
 }

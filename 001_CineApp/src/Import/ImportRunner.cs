@@ -204,6 +204,9 @@ public static class ImportRunner
                         AlreadyRegistered       = alreadyRegistered,
                         LeftoverFolder          = cleanup.Complete ? null : folder,
                         LeftoverResult          = cleanup.Complete ? null : cleanup,
+                        VideosAlongside         = videos,
+                        FromMedia               = true,
+                        ScanRoot                = mediaRoot,
                     };
                 }
                 // Incremented before the copy, even for files that later fail, so progress is

@@ -342,6 +342,8 @@ public sealed class MaskViewModel : Notifier
         // A range that covers the whole clip is stored as null, so "whole" has one form. With 100
         // frames, 0..99 becomes null.
         if (_range is { } x && x.Start == 0 && x.End == _frameCount - 1) _range = null;
+        // Frames seen outside the new range do not count toward its review.
+        _reviewed.RemoveWhere(i => i < RangeFirst || i > RangeLast);
         RaiseRangeShape();
         RaiseReview();
     }

@@ -150,8 +150,8 @@ public static class TimeRangeInput
             error = Loc.F("TimeRange_TooLong", timeline.LengthText);
             return null;
         }
-        // Equal start and end are rejected, so the input always spans at least one whole second.
-        if (startSeconds >= endSeconds) { error = Loc.S("TimeRange_StartAfterEnd"); return null; }
+        // Equal start and end are one whole second, as the end covers its second.
+        if (startSeconds > endSeconds) { error = Loc.S("TimeRange_StartAfterEnd"); return null; }
         var start = timeline.FirstAtOrAfter(startSeconds * 1000.0);
         // The end covers its whole second. For an end of 5, frames starting before 6000 ms are
         // included.

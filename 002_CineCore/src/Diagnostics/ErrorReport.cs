@@ -227,11 +227,14 @@ public static class ErrorReport
         return issues;
     }
 
+    /// <summary>
+    /// Folder and file names may hold spaces, so a path runs to a quote or the end of the line.
+    /// </summary>
     private static readonly Regex WindowsPath =
-        new(@"[A-Za-z]:\\[^\s""'<>|]*", RegexOptions.Compiled);
+        new(@"[A-Za-z]:\\[^\r\n""'<>|]*", RegexOptions.Compiled);
 
     private static readonly Regex UncPath =
-        new(@"\\\\[^\s""'<>|]+", RegexOptions.Compiled);
+        new(@"\\\\[^\r\n""'<>|]+", RegexOptions.Compiled);
 
     private static readonly Regex UidLike =
         new(@"\b\d+(?:\.\d+){4,}\b", RegexOptions.Compiled);

@@ -348,10 +348,10 @@ internal sealed class AviLayout
             var id = Encoding.ASCII.GetString(data, p, 4);
             var size = BinaryPrimitives.ReadUInt32LittleEndian(data.AsSpan(p + 4, 4));
             var bodyStart = p + 8;
-            // The body end is clamped to the parent end. Data is still read from bodyStart, so the
-            // buffer must hold at least 4 bytes past p + 8 for LIST ids.
+            // The body end is clamped to the parent end. A LIST whose type would lie past the
+            // parent end is returned as a plain "LIST" chunk.
             var bodyEnd = (int)Math.Min(end, bodyStart + size);
-            if (id == "LIST" && size >= 4)
+            if (id == "LIST" && size >= 4 && bodyStart + 4 <= end)
             {
                 yield return ("LIST:" + Encoding.ASCII.GetString(data, bodyStart, 4),
                     bodyStart + 4, bodyEnd);

@@ -9,7 +9,7 @@ namespace Cine.Core.Generic;
 /// </summary>
 public static class FileNameDate
 {
-    private static readonly Regex DigitRun = new(@"\d+", RegexOptions.CultureInvariant);
+    private static readonly Regex DigitRun = new(@"[0-9]+", RegexOptions.CultureInvariant);
     /// <summary>
     /// The backreference requires the same separator twice: "2024-3-5" matches, "2024-03_05" does
     /// not. The lookarounds keep it from matching inside longer digit runs.
