@@ -17,10 +17,10 @@ public class LocalizationTests
     {
         for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir != null; dir = dir.Parent)
         {
-            var src = Path.Combine(dir.FullName, "001_CineApp", "src");
+            var src = Path.Combine(dir.FullName, "Cine.App", "src");
             if (Directory.Exists(src)) return src;
         }
-        throw new DirectoryNotFoundException("001_CineApp/src");
+        throw new DirectoryNotFoundException("Cine.App/src");
     }
 
     private static IEnumerable<(string File, string Text)> Sources() =>
