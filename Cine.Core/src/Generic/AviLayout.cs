@@ -1,6 +1,7 @@
 using System.Buffers.Binary;
 using System.IO;
 using System.Text;
+using Cine.Core.Dicom;
 
 namespace Cine.Core.Generic;
 
@@ -145,26 +146,26 @@ internal sealed class AviLayout
                     continue;
                 }
                 var video = false;
-                foreach (var (cid, cs0, ce) in RiffChildren(hdrl, bs, be))
+                foreach (var (childId, childStart, childEnd) in RiffChildren(hdrl, bs, be))
                 {
-                    if (cid == "strh" && ce - cs0 >= 28)
+                    if (childId == "strh" && childEnd - childStart >= 28)
                     {
-                        video = Encoding.ASCII.GetString(hdrl, cs0, 4) == "vids";
+                        video = Encoding.ASCII.GetString(hdrl, childStart, 4) == "vids";
                         if (!video)
                         {
                             break;
                         }
                         // In strh, the stream type is at offset 0, the handler code at 4, scale at
                         // 20 and rate at 24. 28 bytes are needed to reach rate.
-                        fourcc = Encoding.ASCII.GetString(hdrl, cs0 + 4, 4).TrimEnd('\0', ' ');
-                        scale = BinaryPrimitives.ReadUInt32LittleEndian(hdrl.AsSpan(cs0 + 20, 4));
-                        rate = BinaryPrimitives.ReadUInt32LittleEndian(hdrl.AsSpan(cs0 + 24, 4));
+                        fourcc = Encoding.ASCII.GetString(hdrl, childStart + 4, 4).TrimEnd('\0', ' ');
+                        scale = BinaryPrimitives.ReadUInt32LittleEndian(hdrl.AsSpan(childStart + 20, 4));
+                        rate = BinaryPrimitives.ReadUInt32LittleEndian(hdrl.AsSpan(childStart + 24, 4));
                     }
-                    else if (cid == "strf" && video && ce - cs0 >= 20)
+                    else if (childId == "strf" && video && childEnd - childStart >= 20)
                     {
                         // strf offset 16 holds the compression code. It replaces the handler code
                         // only when it is non-empty printable ASCII.
-                        var comp = Encoding.ASCII.GetString(hdrl, cs0 + 16, 4).TrimEnd('\0', ' ');
+                        var comp = Encoding.ASCII.GetString(hdrl, childStart + 16, 4).TrimEnd('\0', ' ');
                         if (comp.Length > 0 && comp.All(ch => ch is >= ' ' and <= '~'))
                         {
                             fourcc = comp;
@@ -184,7 +185,7 @@ internal sealed class AviLayout
         // Scale/rate wins, e.g. 1/30 gives 33.33 ms. Next comes the avih microseconds per frame,
         // and last 15 fps, which gives 66.67 ms.
         var frameMs = scale > 0 && rate > 0 ? scale * 1000.0 / rate
-            : microSecPerFrame > 0 ? microSecPerFrame / 1000.0 : 1000.0 / 15;
+            : microSecPerFrame > 0 ? microSecPerFrame / 1000.0 : 1000.0 / FrameRate.Default;
         var lay = new AviLayout
         {
             Codec = fourcc,

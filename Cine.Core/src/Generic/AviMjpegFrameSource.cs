@@ -225,18 +225,18 @@ public sealed class AviMjpegFrameSource : GenericFrameSourceBase
             var jpeg = new byte[size];
             // Seek and read share one stream position, which is why they run inside the lock.
             _stream.Seek(offset, SeekOrigin.Begin);
-            var read2 = 0;
+            var bytesRead = 0;
             // Read may return fewer bytes than requested. A return of 0 means the file ended
             // before the chunk's stated size.
-            while (read2 < size)
+            while (bytesRead < size)
             {
-                var n = _stream.Read(jpeg, read2, size - read2);
+                var n = _stream.Read(jpeg, bytesRead, size - bytesRead);
                 if (n <= 0)
                 {
                     throw new InvalidDataException($"AVI の {index} コマ目が途中で切れています。");
                 }
 
-                read2 += n;
+                bytesRead += n;
             }
 
             var frame = Decode(jpeg);

@@ -32,7 +32,7 @@ namespace Cine.Core.Generic
         private readonly int _declaredHeight;
 
         private readonly object _gate = new();
-        private IMFSourceReaderR _reader;
+        private IMFSourceReader _reader;
         private bool _mfStarted;
         private bool _disposed;
         private int _width;
@@ -115,7 +115,7 @@ namespace Cine.Core.Generic
 
         public override int FrameCount => _index.FrameCount;
         public override FrameRate Rate => new(
-            _index.DurationMs > 0 ? _index.FrameCount * 1000.0 / _index.DurationMs : 15,
+            _index.DurationMs > 0 ? _index.FrameCount * 1000.0 / _index.DurationMs : FrameRate.Default,
             "動画ファイルのコマの時刻");
         public override string Description => $"動画 {_index.FrameCount} コマ";
         public override string Kind => "video";
@@ -128,7 +128,7 @@ namespace Cine.Core.Generic
         {
             get
             {
-                var s = new DataStructureSnapshot
+                return new DataStructureSnapshot
                 {
                     GenericContainer = Path.GetExtension(_path).TrimStart('.').ToUpperInvariant(),
                     GenericCodec = SafeCodec(_codec),
@@ -143,7 +143,6 @@ namespace Cine.Core.Generic
                         : null,
                     FileSizeBytes = _fileSize,
                 };
-                return s;
             }
         }
 
@@ -217,7 +216,7 @@ namespace Cine.Core.Generic
 
         private void Start()
         {
-            MfRead.Check(MfRead.MFStartup(MfRead.MF_VERSION, 0), "MFStartup");
+            MfRead.Check(MfRead.MFStartup(MfRead.MF_VERSION, MfRead.MFSTARTUP_FULL), "MFStartup");
             // This flag lets Dispose call MFShutdown only after a successful MFStartup.
             _mfStarted = true;
             OpenReader();
@@ -249,14 +248,14 @@ namespace Cine.Core.Generic
             try
             {
                 // RGB32 で受け取れるよう、Source Reader の映像変換を許す
-                var a = MfRead.Com<IMFAttributesR>(attrs);
+                var a = MfRead.Com<IMFAttributes>(attrs);
                 a.SetUINT32(MfRead.MF_SOURCE_READER_ENABLE_VIDEO_PROCESSING, 1);
                 int hr = MfRead.MFCreateSourceReaderFromURL(_path, attrs, out IntPtr pr);
                 // The attributes are released before the check, so a failed open doesn't keep
                 // them.
                 Marshal.ReleaseComObject(a);
                 MfRead.Check(hr, "動画を開く");
-                _reader = MfRead.Com<IMFSourceReaderR>(pr);
+                _reader = MfRead.Com<IMFSourceReader>(pr);
                 Marshal.Release(pr);
             }
             finally
@@ -270,7 +269,7 @@ namespace Cine.Core.Generic
             MfRead.Check(MfRead.MFCreateMediaType(out IntPtr t), "型を作る");
             try
             {
-                var a = MfRead.Com<IMFAttributesR>(t);
+                var a = MfRead.Com<IMFAttributes>(t);
                 a.SetGUID(MfRead.MF_MT_MAJOR_TYPE, MfRead.MFMediaType_Video);
                 a.SetGUID(MfRead.MF_MT_SUBTYPE, MfRead.MFVideoFormat_RGB32);
                 int hr = _reader.SetCurrentMediaType(MfRead.FIRST_VIDEO, IntPtr.Zero, t);
@@ -308,7 +307,7 @@ namespace Cine.Core.Generic
             }
             try
             {
-                var a = MfRead.Com<IMFAttributesR>(t);
+                var a = MfRead.Com<IMFAttributes>(t);
                 if (a.GetUINT64(MfRead.MF_MT_FRAME_SIZE, out ulong size) >= 0)
                 {
                     // The frame size packs width in the high 32 bits and height in the low 32
@@ -396,12 +395,12 @@ namespace Cine.Core.Generic
 
         private void Keep(IntPtr pSample, int index)
         {
-            var sample = MfRead.Com<IMFSampleR>(pSample);
+            var sample = MfRead.Com<IMFSample>(pSample);
             IntPtr pBuffer = IntPtr.Zero;
             try
             {
                 MfRead.Check(sample.ConvertToContiguousBuffer(out pBuffer), "絵の入れ物を受け取る");
-                var buffer = MfRead.Com<IMFMediaBufferR>(pBuffer);
+                var buffer = MfRead.Com<IMFMediaBuffer>(pBuffer);
                 try
                 {
                     MfRead.Check(buffer.Lock(out IntPtr data, out _, out int length), "絵の入れ物を開く");
@@ -550,12 +549,12 @@ namespace Cine.Core.Generic
             // 着いた実時刻を目次の時刻へ戻して番号を探す
             long target = ts - _offsetHns;
             // 二分探索で [target-half, target+half] の下限を探す
-            long[] ts2 = _index.PtsHns;
-            int lo = 0, hi = ts2.Length;
+            long[] pts = _index.PtsHns;
+            int lo = 0, hi = pts.Length;
             while (lo < hi)
             {
                 int mid = (lo + hi) / 2;
-                if (ts2[mid] < target - half)
+                if (pts[mid] < target - half)
                 {
                     lo = mid + 1;
                 }
@@ -566,7 +565,7 @@ namespace Cine.Core.Generic
             }
             int first = -1;
             int firstKey = -1;
-            for (int i = lo; i < ts2.Length && ts2[i] <= target + half; i++)
+            for (int i = lo; i < pts.Length && pts[i] <= target + half; i++)
             {
                 if (i == key)
                 {

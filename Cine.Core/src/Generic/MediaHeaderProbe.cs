@@ -5,9 +5,9 @@ using System.Text;
 namespace Cine.Core.Generic;
 
 /// <summary>
-/// 非 DICOM のメディアからヘッダー値だけを読むメタデータ取得部品 (#41-1)。
+/// 非 DICOM のメディアからヘッダー値だけを読むメタデータ取得部品。
 ///
-/// 方針 (#41 調査): 主要形式は境界検査付きの純マネージド解析器で読み、色形式の合成・分岐・圧縮形式は
+/// 方針: 主要形式は境界検査付きの純マネージド解析器で読み、色形式の合成・分岐・圧縮形式は
 /// 出荷済み Media Foundation の SourceReader に委ねる。どちら経由でも
 /// <see cref="MediaInfo"/> は形式に依らず同一表現。返す値はすべて非 DICOM 由来であり、呼び出し側
 /// (DICOM 配線) は DICOM 属性に入れてはならない。
@@ -226,11 +226,11 @@ public static class MediaHeaderProbe
             if (stsd is not null && stsd.Value.End - stsd.Value.Start >= 44)
             {
                 // Skips version/flags and entry_count; only the first sample entry is read.
-                int entries = stsd.Value.Start + 8;
+                int entryStart = stsd.Value.Start + 8;
                 // The sample entry's 4-byte type is the codec FourCC, for example avc1.
-                codec = Encoding.ASCII.GetString(data, entries + 4, 4);
+                codec = Encoding.ASCII.GetString(data, entryStart + 4, 4);
                 // Skips the entry's size and type, then 6 reserved bytes and data_reference_index.
-                int visual = entries + 8 + 8;
+                int visual = entryStart + 8 + 8;
                 // Width follows 16 bytes of pre_defined and reserved fields, and height comes
                 // right after it.
                 width = BinaryPrimitives.ReadUInt16BigEndian(data.AsSpan(visual + 16, 2));

@@ -11,7 +11,7 @@ namespace Cine.Core.Generic;
 [ComImport]
 [Guid("70ae66f2-c809-4e4f-8915-bdcb406b7993")]
 [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-internal interface IMFSourceReaderR
+internal interface IMFSourceReader
 {
     [MethodImpl(MethodImplOptions.PreserveSig)] int Slot_01();
     [MethodImpl(MethodImplOptions.PreserveSig)] int SetStreamSelection(uint streamIndex, [MarshalAs(UnmanagedType.Bool)] bool selected);
@@ -26,7 +26,7 @@ internal interface IMFSourceReaderR
 [ComImport]
 [Guid("2cd2d921-c447-44a7-a13c-4adabfc247e3")]
 [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-internal interface IMFAttributesR
+internal interface IMFAttributes
 {
     [MethodImpl(MethodImplOptions.PreserveSig)] int Slot_01();
     [MethodImpl(MethodImplOptions.PreserveSig)] int Slot_02();
@@ -56,7 +56,7 @@ internal interface IMFAttributesR
 [ComImport]
 [Guid("c40a00f2-b93a-4d80-ae8c-5a1c634f58e4")]
 [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-internal interface IMFSampleR
+internal interface IMFSample
 {
     [MethodImpl(MethodImplOptions.PreserveSig)] int Slot_01();
     [MethodImpl(MethodImplOptions.PreserveSig)] int Slot_02();
@@ -103,7 +103,7 @@ internal interface IMFSampleR
 [ComImport]
 [Guid("045fa593-8799-42b8-bc8d-8968c6453507")]
 [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-internal interface IMFMediaBufferR
+internal interface IMFMediaBuffer
 {
     [MethodImpl(MethodImplOptions.PreserveSig)] int Lock(out IntPtr data, out int maxLength, out int currentLength);
     [MethodImpl(MethodImplOptions.PreserveSig)] int Unlock();

@@ -47,10 +47,9 @@ public static class Mp4Index
         {
             stream.Seek(offset, SeekOrigin.Begin);
             if (!ReadExactly(stream, header.AsSpan(0, 8))) break;
-            long size32 = BinaryPrimitives.ReadUInt32BigEndian(header.AsSpan(0, 4));
+            long size = BinaryPrimitives.ReadUInt32BigEndian(header.AsSpan(0, 4));
             var type = Encoding.ASCII.GetString(header, 4, 4);
             int headerSize = 8;
-            long size = size32;
             // Size 1 means a 64-bit size follows the type. Size 0 means the box runs to the end of
             // the file.
             if (size == 1)
@@ -122,53 +121,53 @@ public static class Mp4Index
             deltaSum += (long)count * delta;
             p += 8;
         }
-        int maxIndex = decode.Count;
-        if (maxIndex == 0) return null;
+        int sampleCount = decode.Count;
+        if (sampleCount == 0) return null;
         // stszのsample数が食い違うMP4は、読み捨ても作り足しもしない
         if (stsz != null && stsz.Value.end - stsz.Value.start >= 12)
         {
             // The stsz payload is version/flags, then sample_size, then sample_count at offset 8.
             uint declared = BinaryPrimitives.ReadUInt32BigEndian(d.AsSpan(stsz.Value.start + 8, 4));
-            if (declared != (uint)maxIndex) return null;
+            if (declared != (uint)sampleCount) return null;
         }
-        var composition = new long[maxIndex];
-        for (int i = 0; i < maxIndex; i++) composition[i] = decode[i];
+        var composition = new long[sampleCount];
+        for (int i = 0; i < sampleCount; i++) composition[i] = decode[i];
         if (ctts != null)
         {
             p = ctts.Value.start + 4;
             uint cttsEntries = BinaryPrimitives.ReadUInt32BigEndian(d.AsSpan(p, 4)); p += 4;
             int sample = 0;
-            for (uint i = 0; i < cttsEntries && sample < maxIndex; i++)
+            for (uint i = 0; i < cttsEntries && sample < sampleCount; i++)
             {
                 if (p + 8 > ctts.Value.end) return null;
                 uint count = BinaryPrimitives.ReadUInt32BigEndian(d.AsSpan(p, 4));
                 // The offset is read as signed, so negative composition offsets move a sample
                 // earlier. Samples past the last ctts entry keep their decode time.
                 int offset = BinaryPrimitives.ReadInt32BigEndian(d.AsSpan(p + 4, 4));
-                for (uint j = 0; j < count && sample < maxIndex; j++, sample++) composition[sample] += offset;
+                for (uint j = 0; j < count && sample < sampleCount; j++, sample++) composition[sample] += offset;
                 p += 8;
             }
         }
-        var isKey = new bool[maxIndex];
+        var isKey = new bool[sampleCount];
         // With no stss box every sample counts as a sync sample.
         if (stss == null) Array.Fill(isKey, true);
         else
         {
             p = stss.Value.start + 4;
-            uint entries2 = BinaryPrimitives.ReadUInt32BigEndian(d.AsSpan(p, 4)); p += 4;
-            for (uint i = 0; i < entries2; i++)
+            uint stssEntries = BinaryPrimitives.ReadUInt32BigEndian(d.AsSpan(p, 4)); p += 4;
+            for (uint i = 0; i < stssEntries; i++)
             {
                 if (p + 4 > stss.Value.end) return null;
                 uint number = BinaryPrimitives.ReadUInt32BigEndian(d.AsSpan(p, 4));
                 // stss sample numbers are 1-based. Numbers outside 1..sample count are ignored.
-                if (number >= 1 && number <= maxIndex) isKey[number - 1] = true;
+                if (number >= 1 && number <= sampleCount) isKey[number - 1] = true;
                 p += 4;
             }
         }
-        var ptsHns = new long[maxIndex];
+        var ptsHns = new long[sampleCount];
         // BigInteger keeps composition × 10^7 from overflowing before the division, and the result
         // truncates. Example: 3003 at timescale 90000 gives 333,666 hns.
-        for (int i = 0; i < maxIndex; i++) ptsHns[i] = (long)((System.Numerics.BigInteger)composition[i] * 10000000 / timescale);
+        for (int i = 0; i < sampleCount; i++) ptsHns[i] = (long)((System.Numerics.BigInteger)composition[i] * 10000000 / timescale);
         // Duration is the sum of stts deltas. Example: 300 samples of 3003 at 90000 give 10,010
         // ms.
         double durationMs = deltaSum * 1000.0 / timescale;

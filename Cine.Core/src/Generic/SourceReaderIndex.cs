@@ -9,35 +9,30 @@ namespace Cine.Core.Generic;
 /// </summary>
 public static class SourceReaderIndex
 {
-    private const uint MfVersion = 0x20070;
-    private const uint AllStreams = 0xFFFFFFFE;
-    private const uint FirstVideoStream = 0xFFFFFFFC;
-    private const uint ErrorOrEndOfStream = 0x3;
-
     public static VideoIndex Build(string path, CancellationToken token = default)
     {
-        Check(MFStartup(MfVersion, 0), "MFStartup");
-        IMFSourceReaderR? reader = null;
+        Check(MFStartup(MF_VERSION, MFSTARTUP_FULL), "MFStartup");
+        IMFSourceReader? reader = null;
         try
         {
             Check(MFCreateSourceReaderFromURL(path, IntPtr.Zero, out nint source), "Source Reader を開く");
-            reader = Com<IMFSourceReaderR>(source);
+            reader = Com<IMFSourceReader>(source);
             Marshal.Release(source);
             // Deselects every stream, then selects only the first video stream, so ReadSample
             // returns only video.
-            reader.SetStreamSelection(AllStreams, false);
-            Check(reader.SetStreamSelection(FirstVideoStream, true), "映像を選ぶ");
+            reader.SetStreamSelection(ALL_STREAMS, false);
+            Check(reader.SetStreamSelection(FIRST_VIDEO, true), "映像を選ぶ");
             var pts = new List<long>();
             var cleanPoint = new List<bool>();
             while (true)
             {
                 token.ThrowIfCancellationRequested();
                 // A failing HRESULT ends the scan and keeps the samples read so far.
-                if (reader.ReadSample(FirstVideoStream, 0, out _, out uint flags, out long timestamp, out nint sampleHandle) < 0) break;
+                if (reader.ReadSample(FIRST_VIDEO, 0, out _, out uint flags, out long timestamp, out nint sampleHandle) < 0) break;
                 // A read can return flags with no sample. Only real samples are recorded.
                 if (sampleHandle != IntPtr.Zero)
                 {
-                    var sample = Com<IMFSampleR>(sampleHandle);
+                    var sample = Com<IMFSample>(sampleHandle);
                     bool key = sample.GetUINT32(MFSampleExtension_CleanPoint, out uint clean) >= 0 && clean != 0;
                     Marshal.ReleaseComObject(sample);
                     Marshal.Release(sampleHandle);
@@ -46,7 +41,7 @@ public static class SourceReaderIndex
                 }
                 // Checked after storing the sample, so a final sample delivered with the
                 // end-of-stream flag is kept. Flag bits 1 and 2 are error and end of stream.
-                if ((flags & ErrorOrEndOfStream) != 0) break;
+                if ((flags & (FLAG_ERROR | FLAG_END_OF_STREAM)) != 0) break;
             }
             if (pts.Count == 0) throw new InvalidDataException("動画のコマが見つかりませんでした。");
             // Marks the first decoded sample as a keyframe so the index always has at least one
