@@ -11,10 +11,10 @@ public static class GenericUid
 {
     public static string New()
     {
-        var hex16 = Guid.NewGuid().ToByteArray();
+        var bytes = Guid.NewGuid().ToByteArray();
         // The GUID bytes are read as unsigned little-endian, so the number is never negative and
         // no minus sign enters the UID.
-        var n = new BigInteger(hex16, isUnsigned: true, isBigEndian: false);
+        var n = new BigInteger(bytes, isUnsigned: true, isBigEndian: false);
         return "2.25." + n.ToString(CultureInfo.InvariantCulture);
     }
 }

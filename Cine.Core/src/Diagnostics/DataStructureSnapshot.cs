@@ -66,54 +66,53 @@ public sealed class DataStructureSnapshot
         var sb = new StringBuilder();
         // Labels are padded with dots to 28 characters, e.g. "Rows" becomes "Rows" plus 24 dots;
         // longer labels are not cut. Booleans print as あり or なし.
-        static void Line(string label, object? value, ref Builder<StringBuilder> b)
+        void Line(string label, object? value)
         {
             if (value is null) return;
             if (value is bool bo) value = bo ? "あり" : "なし";
-            b.sb.Append(' ').Append(label.PadRight(28, '.')).Append(" : ")
+            sb.Append(' ').Append(label.PadRight(28, '.')).Append(" : ")
                 .AppendLine(value.ToString());
         }
-        var z = new Builder<StringBuilder> { sb = sb };
         // ErrorReport.SelfCheck exempts lines whose trimmed text starts with "Transfer Syntax" or
         // "SOP Class UID", so renaming these labels makes their UID values show up as issues.
-        Line("Transfer Syntax", TransferSyntaxUid, ref z);
-        Line("Transfer Syntax（名称）", TransferSyntaxName, ref z);
-        Line("SOP Class UID", SopClassUid, ref z);
-        Line("Modality", Modality, ref z);
-        Line("Photometric Interpretation", PhotometricInterpretation, ref z);
-        Line("Samples Per Pixel", SamplesPerPixel, ref z);
-        Line("Planar Configuration", PlanarConfiguration, ref z);
-        Line("Rows", Rows, ref z);
-        Line("Columns", Columns, ref z);
-        Line("Number Of Frames", NumberOfFrames, ref z);
-        Line("Bits Allocated", BitsAllocated, ref z);
-        Line("Bits Stored", BitsStored, ref z);
-        Line("High Bit", HighBit, ref z);
-        Line("Pixel Representation", PixelRepresentation, ref z);
-        Line("Frame Time (ms)", FrameTimeMs, ref z);
-        Line("Cine Rate", CineRate, ref z);
-        Line("Manufacturer", Manufacturer, ref z);
-        Line("Manufacturer Model Name", ManufacturerModelName, ref z);
-        Line("Basic Offset Table", HasBasicOffsetTable, ref z);
-        Line("フラグメント数", FragmentCount, ref z);
-        Line("Window Center / Width", HasWindowCenterWidth, ref z);
-        Line("Rescale Slope / Intercept", HasRescale, ref z);
-        Line("Palette LUT", HasPaletteLut, ref z);
-        Line("VOI LUT Sequence", HasVoiLutSequence, ref z);
-        Line("ピクセルデータ長 (bytes)", PixelDataBytes, ref z);
-        Line("ファイルサイズ (bytes)", FileSizeBytes, ref z);
+        Line("Transfer Syntax", TransferSyntaxUid);
+        Line("Transfer Syntax（名称）", TransferSyntaxName);
+        Line("SOP Class UID", SopClassUid);
+        Line("Modality", Modality);
+        Line("Photometric Interpretation", PhotometricInterpretation);
+        Line("Samples Per Pixel", SamplesPerPixel);
+        Line("Planar Configuration", PlanarConfiguration);
+        Line("Rows", Rows);
+        Line("Columns", Columns);
+        Line("Number Of Frames", NumberOfFrames);
+        Line("Bits Allocated", BitsAllocated);
+        Line("Bits Stored", BitsStored);
+        Line("High Bit", HighBit);
+        Line("Pixel Representation", PixelRepresentation);
+        Line("Frame Time (ms)", FrameTimeMs);
+        Line("Cine Rate", CineRate);
+        Line("Manufacturer", Manufacturer);
+        Line("Manufacturer Model Name", ManufacturerModelName);
+        Line("Basic Offset Table", HasBasicOffsetTable);
+        Line("フラグメント数", FragmentCount);
+        Line("Window Center / Width", HasWindowCenterWidth);
+        Line("Rescale Slope / Intercept", HasRescale);
+        Line("Palette LUT", HasPaletteLut);
+        Line("VOI LUT Sequence", HasVoiLutSequence);
+        Line("ピクセルデータ長 (bytes)", PixelDataBytes);
+        Line("ファイルサイズ (bytes)", FileSizeBytes);
 
-        Line("汎用ファイルの形式", GenericContainer, ref z);
-        Line("汎用ファイルの圧縮", GenericCodec, ref z);
-        Line("汎用ファイルの索引", GenericIndexSource, ref z);
-        Line("汎用ファイルの長さ (ms)", GenericDurationMs, ref z);
-        Line("末尾の欠け (コマ)", GenericShortFrames, ref z);
+        Line("汎用ファイルの形式", GenericContainer);
+        Line("汎用ファイルの圧縮", GenericCodec);
+        Line("汎用ファイルの索引", GenericIndexSource);
+        Line("汎用ファイルの長さ (ms)", GenericDurationMs);
+        Line("末尾の欠け (コマ)", GenericShortFrames);
 
         // Only hashed keys belong here; ErrorReport.Build appends this text without passing it
         // through Sanitize.
-        Line("検査キー（記号化）", StudyKey, ref z);
-        Line("シリーズキー（記号化）", SeriesKey, ref z);
-        Line("画像キー（記号化）", InstanceKey, ref z);
+        Line("検査キー（記号化）", StudyKey);
+        Line("シリーズキー（記号化）", SeriesKey);
+        Line("画像キー（記号化）", InstanceKey);
 
         return sb.Length == 0 ? " （構造情報を取得できませんでした）\n" : sb.ToString();
     }
@@ -127,7 +126,4 @@ public sealed class DataStructureSnapshot
             return $"{Modality}/{PhotometricInterpretation}/{BitsAllocated}bit/{NumberOfFrames}frames/{TransferSyntaxName}";
         return $"汎用/{GenericContainer}/{GenericCodec}/{Columns}x{Rows}/{NumberOfFrames}frames/索引 {GenericIndexSource}";
     }
-
-    // StringBuilder の参照を安全に受け渡すだけの入れ物
-    private struct Builder<T> where T : class { public T sb; }
 }
