@@ -3,8 +3,8 @@ using Cine.Core.Imaging;
 
 namespace Cine.Core.Video;
 
-// 動画アドオンの設定（class-design-video-addon.md §1〜§3）。
-// 書き出しの種類（動画／静止画）と、動画の速度・品質は、どちらも Cine.Core に置く（FR-02・§VI）。
+// 動画アドオンの設定。
+// 書き出しの種類（動画／静止画）と、動画の速度・品質は、どちらも Cine.Core に置く。
 
 /// <summary>
 /// 書き出し形式。Png・Jpeg は静止画（<see cref="VideoFormatExtensions.IsStill"/>）。
@@ -21,9 +21,9 @@ public enum VideoFormat
 }
 
 /// <summary>
-/// 再生速度（FR-02/FR-12）。
+/// 再生速度。
 /// <c>Factor</c> は等倍を1とした倍率。
-/// <c>ExplicitFps</c> が入っていれば倍率は無視される（Recommended Default: null）。
+/// <c>ExplicitFps</c> が入っていれば倍率は無視される（既定は null）。
 /// </summary>
 public sealed record PlaybackSpeed(double Factor, double? ExplicitFps = null)
 {
@@ -33,12 +33,12 @@ public sealed record PlaybackSpeed(double Factor, double? ExplicitFps = null)
     public static readonly PlaybackSpeed Double = new(2.0);
 
     /// <summary>
-    /// 速度を直接指定（FR-12: Recommended Default は 15 → Factor=1, ExplicitFps=15）。
+    /// 速度を直接指定（例: 15 → Factor=1, ExplicitFps=15）。
     /// </summary>
     public static PlaybackSpeed Fixed(double fps) => new(1.0, fps);
 
     /// <summary>
-    /// 実際に使う fps（FR-12本文の式）。
+    /// 実際に使う fps。
     ///   <c>ExplicitFps</c> があれば（Factor は無視）、なければ <c>sourceFps × Factor</c>。
     ///   0 以下だったら 15fps。60fps を超えたら 60fps。
     /// </summary>
@@ -52,8 +52,8 @@ public sealed record PlaybackSpeed(double Factor, double? ExplicitFps = null)
         // The cap of 60 comes before the floor of 1. For example, a 2 fps source at 0.25 gives
         // 0.5, which is raised to 1.
         if (fps > 60) fps = 60;
-        // 下限を置かないと、極端な低速指定でフレーム数 0 → エンコード失敗（失敗複合）になる
-        // （再研究 §3 項目6の加筆点）。60fps は越えない。
+        // 下限を置かないと、極端な低速指定でフレーム数 0 → エンコード失敗（失敗複合）になる。
+        // 60fps は越えない。
         if (fps < 1) fps = 1;
         return fps;
     }
@@ -79,43 +79,43 @@ public sealed record PlaybackSpeed(double Factor, double? ExplicitFps = null)
 }
 
 /// <summary>
-/// 書き出し種別ダイアログで選んだ結果（FR-02 出力フォーマット・品質。本文§「13」資条件（c）の拡張点）。
-/// すべて <c>Recommended Default</c> で埋める（アドオンnull注入）。
+/// 書き出し種別ダイアログで選んだ結果（出力フォーマット・品質）。
+/// すべて既定値で埋める。
 /// </summary>
 public sealed record ExportOptions
 {
-    /// <summary>出力フォーマット（mp4/gif/png/jpeg）。文字の焼き込みの既定は on（FR-16）。</summary>
+    /// <summary>出力フォーマット（mp4/gif/png/jpeg）。文字の焼き込みの既定は on。</summary>
     public VideoFormat Format { get; init; } = VideoFormat.Mp4;
 
-    /// <summary>出力横幅（px）。未指定なら元の横幅のまま（低優先度）。</summary>
+    /// <summary>出力横幅（px）。未指定なら元の横幅のまま。</summary>
     public int? TargetWidth { get; init; }
 
     /// <summary>JPEG の品質（1〜100）。mp4/gif/png では使わない。</summary>
-    public int JpegQuality { get; init; } = StillExporter.JpegQualityHigh; // FR-16 / 推奨値 95
+    public int JpegQuality { get; init; } = StillExporter.JpegQualityHigh;
 
-    /// <summary>再生速度（mp4/gif。PNG/JPEG では使わない＝FR-02最終パラグラフ）。</summary>
+    /// <summary>再生速度（mp4/gif。PNG/JPEG では使わない）。</summary>
     public PlaybackSpeed Speed { get; init; } = PlaybackSpeed.Normal;
 
     /// <summary>
-    /// 動画の品質（mp4/gif。FR-02）。PNG/JPEG では使わない。
+    /// 動画の品質（mp4/gif）。PNG/JPEG では使わない。
     /// </summary>
     public VideoQuality Quality { get; init; } = new();
 
-    /// <summary>出力する最初のフレーム番号（0始まり・Recommended Default: 0）。</summary>
+    /// <summary>出力する最初のフレーム番号（0始まり・既定は 0）。</summary>
     public int StartFrame { get; init; }
 
     /// <summary><c>null</c> なら最後のフレームまで。</summary>
     public int? EndFrame { get; init; }
 
-    /// <summary>文字の焼き込み（FR-09/FR-16。Recommended Default=true）。</summary>
+    /// <summary>文字の焼き込み（既定は true）。</summary>
     public bool Watermark { get; init; } = true;
 
-    /// <summary>黒塗り（FR-11。不変条件よりの推奨既定=「常に使わない」を外から注入）。</summary>
+    /// <summary>黒塗り（既定は使わない。外から渡す）。</summary>
     public MaskSet Masks { get; init; } = MaskSet.Empty;
 
-    /// <summary>中止の合図（FR-03の早期中止。Cine.Core は WPF非依存のため CancellationToken のみ）。</summary>
+    /// <summary>中止の合図（Cine.Core は WPF非依存のため CancellationToken のみ）。</summary>
     public CancellationToken Cancellation { get; init; } = default;
 
-    /// <summary>進捗報告（FR-03「書き出し中 i / n」。推奨＝フレーム単位・null で無通知）。</summary>
+    /// <summary>進捗報告（「書き出し中 i / n」。フレーム単位・null で無通知）。</summary>
     public System.IProgress<int>? FrameProgress { get; init; }
 }

@@ -49,7 +49,7 @@ public static class Nv12Converter
         }
 
         // UV平面（2×2平均 → UインデックスにCb、V インデックスにCr）
-        var w = 0;
+        var uvIndex = 0;
         for (var row = 0; row < height; row += 2)
         {
             for (var col = 0; col < width; col += 2)
@@ -72,8 +72,8 @@ public static class Nv12Converter
                 var b = sb / 4;
                 // NV12 stores Cb before Cr in each pair. The shift is arithmetic, so negative sums
                 // round toward negative infinity before the +128 offset.
-                uv[w++] = ClampByte((-38 * r - 74 * g + 112 * b + 128 >> 8) + 128);
-                uv[w++] = ClampByte((112 * r - 94 * g - 18 * b + 128 >> 8) + 128);
+                uv[uvIndex++] = ClampByte((-38 * r - 74 * g + 112 * b + 128 >> 8) + 128);
+                uv[uvIndex++] = ClampByte((112 * r - 94 * g - 18 * b + 128 >> 8) + 128);
             }
         }
     }

@@ -3,7 +3,7 @@ using Cine.Core.Imaging;
 namespace Cine.Core.Video;
 
 /// <summary>
-/// One side's input to a side-by-side render (specification.md §6.5).
+/// One side's input to a side-by-side render.
 /// </summary>
 /// <remarks>
 /// <para>
@@ -23,7 +23,7 @@ public sealed record SideInput(int Start, int Min, int Max, double SourceFps, do
 }
 
 /// <summary>
-/// The write plan of a side-by-side render (specification.md §6.5.2): the common fps, the per-frame
+/// The write plan of a side-by-side render: the common fps, the per-frame
 /// source indexes, whether the sides are synchronised by position, the step in millimetres in that
 /// case, and each side's own length.
 /// </summary>
@@ -36,17 +36,17 @@ public sealed record SideBySidePlan(
     int RightLength);
 
 /// <summary>
-/// One film of a side-by-side render (specification.md §6.5): its frame source, masks and input.
+/// One film of a side-by-side render: its frame source, masks and input.
 /// </summary>
 public sealed record SideBySidePart(IFrameSource Source, MaskSet Masks, SideInput Input);
 
 /// <summary>
-/// Pure arithmetic and composition helpers for the side-by-side render (specification.md §6.5.2,
-/// §6.5.4). This type keeps no state.
+/// Pure arithmetic and composition helpers for the side-by-side render. This type
+/// keeps no state.
 /// </summary>
 public static class SideBySide
 {
-    /// <summary>H.264(MP4)専用の最大出力幅（specification.md §6.5.4）。</summary>
+    /// <summary>H.264(MP4)専用の最大出力幅。</summary>
     public const int MaxMp4Width = 3840;
 
     /// <summary>中央値から 10% を超えて離れた刻みがあれば <see cref="SpacingOf"/> が不均等を知らせる。</summary>
@@ -173,7 +173,7 @@ public static class SideBySide
     }
 
     /// <summary>
-    /// Resolve the joint section into the write plan (specification.md §6.5.2.3). Spatial sync holds
+    /// Resolve the joint section into the write plan. Spatial sync holds
     /// while both <see cref="SideInput.SpacingMm"/> are valid: the step is the larger or the smaller
     /// spacing, each side advances by step / spacing, and the common fps is the resolved fps of the film
     /// whose stride is closer to 1. Otherwise the common fps is the higher of the two resolved rates and
@@ -229,10 +229,10 @@ public static class SideBySide
         }
 
         // With HoldLast, the shorter side stops at its last frame through the clamp in Index.
-        var side = end == SideBySideEnd.HoldLast ? Math.Max(leftLength, rightLength) : Math.Min(leftLength, rightLength);
+        var frameCount = end == SideBySideEnd.HoldLast ? Math.Max(leftLength, rightLength) : Math.Min(leftLength, rightLength);
 
-        var frames = new List<(int Left, int Right)>(side);
-        for (var k = 0; k < side; k++)
+        var frames = new List<(int Left, int Right)>(frameCount);
+        for (var k = 0; k < frameCount; k++)
         {
             frames.Add((Index(left, k, leftStride, spatial), Index(right, k, rightStride, spatial)));
         }
@@ -255,7 +255,7 @@ public static class SideBySide
     }
 
     /// <summary>
-    /// 両側を高さ合わせで並べた出力寸法（specification.md §6.5.4）。
+    /// 両側を高さ合わせで並べた出力寸法。
     /// </summary>
     public static (int Width, int Height) ComposedSize(int leftWidth, int leftHeight, int rightWidth, int rightHeight)
     {
@@ -266,7 +266,7 @@ public static class SideBySide
 
     /// <summary>
     /// <see cref="ComposedSize"/> を、より小さい <c>targetWidth</c> があればその幅へ縮め、MP4 では
-    /// <see cref="MaxMp4Width"/> 以下かつ偶数の寸法にしたもの（docs/specification.md §6.5.4）。
+    /// <see cref="MaxMp4Width"/> 以下かつ偶数の寸法にしたもの。
     /// <c>targetWidth</c>無し・MP4無しは <see cref="ComposedSize"/> と同じ値を返す。
     /// </summary>
     public static (int Width, int Height) OutputSize(int leftWidth, int leftHeight, int rightWidth, int rightHeight, int? targetWidth, bool forMp4)
@@ -287,9 +287,8 @@ public static class SideBySide
         if (forMp4)
         {
             // H.264/NV12 は4:2:0。奇数の寸法は切り詰める。
-            var w = width & ~1;
+            width &= ~1;
             height &= ~1;
-            width = w;
         }
 
         return (width, height);
@@ -307,7 +306,7 @@ public static class SideBySide
 
     /// <summary>
     /// Compose one output frame: each part is scaled to the common height and the right part is laid
-    /// to the right of the left one on an opaque black canvas (specification.md §6.5.4).
+    /// to the right of the left one on an opaque black canvas.
     /// </summary>
     public static PixelFrame Compose(PixelFrame left, PixelFrame right)
     {

@@ -7,7 +7,7 @@ public sealed record StillExportResult(IReadOnlyList<string> Paths, Cine.Core.Im
     int FileCount, long TotalBytes, TimeSpan Elapsed, int Grayscale, int Color, string EncoderName);
 
 /// <summary>
-/// PNG・JPEG の書き出し（要・docs/still-image-export.md §E-3 G の 1[FR-16]）。
+/// PNG・JPEG の書き出し。
 ///
 ///   書き出しの核は <see cref="VideoExporter"/> と同じ
 ///   （フレーム取得 → 黒塗りと切り取り → 焼き込み → 静止画を 1 枚ずつ書く）。
@@ -15,16 +15,16 @@ public sealed record StillExportResult(IReadOnlyList<string> Paths, Cine.Core.Im
 /// </summary>
 public static class StillExporter
 {
-    /// <summary>JPEG の「きれい」品質（FR-16 / 推奨値）。</summary>
+    /// <summary>JPEG の「きれい」品質。</summary>
     public const int JpegQualityHigh = 95;
 
-    /// <summary>JPEG の「ふつう」品質（FR-16）。</summary>
+    /// <summary>JPEG の「ふつう」品質。</summary>
     public const int JpegQualityNormal = 85;
 
-    /// <summary>この枚数を超えたら、書き出す前に確認する（FR-16 / 推奨値）。超えた分も書き出す。</summary>
+    /// <summary>この枚数を超えたら、書き出す前に確認する。超えた分も書き出す。</summary>
     public const int ConfirmAbove = 300;
 
-    /// <summary>1 回の書き出しで作るファイルの上限（FR-16ウ / 推奨値）。超えた分は書かない。</summary>
+    /// <summary>1 回の書き出しで作るファイルの上限。超えた分は書かない。</summary>
     public const int MaxFiles = 10000;
 
     /// <summary>
@@ -39,22 +39,22 @@ public static class StillExporter
     };
 
     /// <summary>
-    /// この書き出しでのファイル名に使う、フレーム番号の桁数（FR-13与件 / 再研究 §3 項目14 の先遣提案）。
+    /// この書き出しでのファイル名に使う、フレーム番号の桁数。
     ///
-    ///   最後のフレームを基準に決める（D-5 の SHOULD が「ソースの総フレーム数で揃える」と言うのは
+    ///   最後のフレームを基準に決める（「ソースの総フレーム数で揃える」と言うのは
     ///   この値を指す）。100枚なのに3桁（001〜099）で打ち止めになるのを避けるため、下限は4桁。
     /// </summary>
     public static int NumberDigits(int lastFrameNumber) => Math.Max(4, lastFrameNumber.ToString().Length);
 
     /// <summary>
-    /// 出す枚数分のファイル名を、順番どおりに返す（FR-13与件）。
+    /// 出す枚数分のファイル名を、順番どおりに返す。
     ///
     ///   名前の書式は動画と同じ「名前_番号」で、番号は 0 から始まらず 1 から始まる
-    ///   （FR-16本文：「ファイル名にはフレーム番号 (1..) を含める」・再研究 §3 項目14）。
+    ///   （ファイル名にはフレーム番号 (1..) を含める）。
     ///   <paramref name="start"/> / <paramref name="end"/> は 0 始まりの索引（<see cref="ExportOptions"/> のとおり）。
-    ///   <c>frame_0001.png</c> → <c>frame_0002.png</c> …の形（FR-16p の引き渡し確認）。
+    ///   <c>frame_0001.png</c> → <c>frame_0002.png</c> …の形。
     ///   同じ名前が既にあったら、静止画では番号の後ろに「 (2)」「 (3)」…の印を置く：
-    ///     番号が1つ足りないと後で順番や枚数が分からなくなるため、動画の書き出しとは別の決まり（FR-16末尾）。
+    ///     番号が1つ足りないと後で順番や枚数が分からなくなるため、動画の書き出しとは別の決まり。
     /// </summary>
     public static IReadOnlyList<string> PlanNames(string folder, string baseName, int start, int end,
         VideoFormat format, int lastFrameNumber, int suffix = 1)
@@ -98,17 +98,17 @@ public static class StillExporter
     }
 
     /// <summary>
-    /// 1 枚ずつ 1 ファイルに書き出す（FR-16 / FR-13）。出力枚数はちょうど
-    /// <c>EndFrame-StartFrame+1</c> 枚（FR-13）。
+    /// 1 枚ずつ 1 ファイルに書き出す。出力枚数はちょうど
+    /// <c>EndFrame-StartFrame+1</c> 枚。
     /// </summary>
     /// <param name="source">入力動画のフレーム供給元。</param>
-    /// <param name="folder">書き出し先のフォルダー（FR-14/FR-15 で決めた場所）。無ければ作る。</param>
+    /// <param name="folder">書き出し先のフォルダー。無ければ作る。</param>
     /// <param name="baseName">ファイル名の元（縁取りなしの名前）。</param>
     /// <param name="options">書式・範囲・黒塗り・焼き込みの選択。書式は PNG か JPEG。範囲と焼き込みは指定しなければ既定（全範囲・焼き込みあり）。</param>
     /// <param name="encoder">静止画の保存係。指定しなければ既定（StillImageEncoders.Default）。</param>
-    /// <exception cref="IOException">同じ名前の続きが尽きた、または書き出し途中に同名のファイルが現れた（FR-16末尾）。</exception>
-    /// <exception cref="InvalidOperationException">出そうとしているファイルが <see cref="MaxFiles"/> を超える（FR-16ウ）。</exception>
-    /// <exception cref="OperationCanceledException">途中で中止された（<see cref="ExportOptions.Cancellation"/>）。この場合は書けたファイルをすべて消して抜ける（FR-16末尾）。</exception>
+    /// <exception cref="IOException">同じ名前の続きが尽きた、または書き出し途中に同名のファイルが現れた。</exception>
+    /// <exception cref="InvalidOperationException">出そうとしているファイルが <see cref="MaxFiles"/> を超える。</exception>
+    /// <exception cref="OperationCanceledException">途中で中止された（<see cref="ExportOptions.Cancellation"/>）。この場合は書けたファイルをすべて消して抜ける。</exception>
     /// <exception cref="ArgumentException">出力の形式が静止画の形式でない、または出力範囲が不正。</exception>
     public static StillExportResult Export(IFrameSource source, string folder, string baseName,
         ExportOptions options, Cine.Core.Imaging.IStillImageEncoder? encoder = null)
@@ -125,7 +125,7 @@ public static class StillExporter
         if (last < first)
             throw new ArgumentException($"出力範囲が不正です（{first}〜{last}）。", nameof(options));
 
-        // 多すぎるファイルは書かない（FR-16ウ）。
+        // 多すぎるファイルは書かない。
         if (last - first + 1 > MaxFiles)
             throw new InvalidOperationException(
                 $"静止画は1回に {MaxFiles:N0} 枚までです。範囲を付けてください。");
@@ -134,7 +134,7 @@ public static class StillExporter
         // folder.
         Directory.CreateDirectory(folder);
 
-        // ファイル名は書く前から決まっている（欠けがあるかを確かめるには先に全部決める。FR-13与件）。
+        // ファイル名は書く前から決まっている（欠けがあるかを確かめるには先に全部決める）。
         var names = PlanUniqueNames(folder, baseName, first, last, options.Format, source.FrameCount);
         // Keyed by size after masking and cropping. Each distinct frame size builds its watermark
         // once, and a frame of another size never reuses it.
@@ -154,7 +154,7 @@ public static class StillExporter
                 var frame = VideoExporter.MaskAndCrop(source.GetFrame(first + position), options.Masks);
                 if (options.Watermark)
                 {
-                    // 縁取り・文字の大きさ・濃さは画像の横幅で決まる（FR-13）。切り取り後の横幅で作る。
+                    // 縁取り・文字の大きさ・濃さは画像の横幅で決まる。切り取り後の横幅で作る。
                     if (!watermarks.TryGetValue((frame.Width, frame.Height), out var watermark))
                     {
                         watermark = Cine.Core.Imaging.Watermark.Create(frame.Width, frame.Height);
@@ -180,7 +180,7 @@ public static class StillExporter
         }
         catch
         {
-            // 中止や失敗のときは、書けたファイルもすべて消して抜ける（FR-16末尾）。
+            // 中止や失敗のときは、書けたファイルもすべて消して抜ける。
             foreach (var path in written) VideoExporter.DeleteQuietly(path);
             // A bare throw passes the original exception on unchanged, including
             // OperationCanceledException.

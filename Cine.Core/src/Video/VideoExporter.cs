@@ -299,23 +299,23 @@ public static class VideoExporter
         JoinPlan plan = PlanJoin(lengths);
 
         // 入力ごとに、最初に出すコマを覆い・切り抜き・穴埋めまで済ませて大きさを確かめる。
-        var brackets = new List<(int Width, int Height)>();
+        var sizes = new List<(int Width, int Height)>();
         for (int i = 0; i < parts.Count; i++)
         {
             options.Cancellation.ThrowIfCancellationRequested();
             PixelFrame sample = Prepare(
                 parts[i].Source.GetFrame(ranges[i].Start),
                 options with { Masks = parts[i].Masks }, forMp4);
-            brackets.Add((sample.Width, sample.Height));
+            sizes.Add((sample.Width, sample.Height));
         }
-        if (brackets.Distinct().Count() > 1)
+        if (sizes.Distinct().Count() > 1)
         {
-            string list = string.Join(" / ", brackets.Select((s, i) => $"{i + 1} 本目 {s.Width}×{s.Height}"));
+            string list = string.Join(" / ", sizes.Select((s, i) => $"{i + 1} 本目 {s.Width}×{s.Height}"));
             throw new InvalidOperationException(string.Format(JoinSizeMessageFormat, list));
         }
 
-        int width = brackets[0].Width;
-        int height = brackets[0].Height;
+        int width = sizes[0].Width;
+        int height = sizes[0].Height;
         int frameCount = plan.Frames.Count;
         Watermark? watermark = options.Watermark ? Watermark.Create(width, height) : null;
         string? note = null;
@@ -513,15 +513,15 @@ public static class VideoExporter
                 throw new InvalidOperationException(MixedSizeMessage);
             }
             PixelFrame composite = SideBySide.Compose(l, r);
-            if (options.TargetWidth is { } width2)
+            if (options.TargetWidth is { } targetWidth)
             {
-                composite = WicImaging.Resize(composite, width2);
+                composite = WicImaging.Resize(composite, targetWidth);
             }
             // The user's target width is applied first. MP4 output is then capped at 3840 wide,
             // and cropped to even only after both resizes.
-            if (forMp4 && composite.Width > 3840)
+            if (forMp4 && composite.Width > SideBySide.MaxMp4Width)
             {
-                composite = WicImaging.Resize(composite, 3840);
+                composite = WicImaging.Resize(composite, SideBySide.MaxMp4Width);
             }
             if (forMp4)
             {

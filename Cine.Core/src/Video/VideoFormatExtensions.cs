@@ -1,14 +1,14 @@
 namespace Cine.Core.Video;
 
 /// <summary>
-/// <see cref="VideoFormat"/> を書き出し先の判定に使う道具（docs/still-image-export.md §E-3 G の 1）。
+/// <see cref="VideoFormat"/> を書き出し先の判定に使う道具。
 ///
 ///   形式の並び（Mp4・Gif・Png・Jpeg）を壊さないように、
-///   「動画か静止画か」はここだけで判定する（要件定義 §4 区分A）。
+///   「動画か静止画か」はここだけで判定する。
 /// </summary>
 public static class VideoFormatExtensions
 {
-    /// <summary>静止画（PNG・JPEG）か（FR-13）。</summary>
+    /// <summary>静止画（PNG・JPEG）か。</summary>
     public static bool IsStill(this VideoFormat format) => format is VideoFormat.Png or VideoFormat.Jpeg;
 
     /// <summary>
