@@ -73,8 +73,7 @@ public sealed class DicomImageFile : IDisposable
 	{
 		// Large elements such as pixel data are read from the file when accessed, not loaded here,
 		// so opening stays cheap for big multi-frame files.
-		var fileReadOptions = FileReadOption.ReadLargeOnDemand;
-		var file = DicomFile.Open(path, fileReadOptions);
+		var file = DicomFile.Open(path, FileReadOption.ReadLargeOnDemand);
 		var ds = file.Dataset;
 		var transferSyntax = TransferSyntaxSupport.Resolve(file.FileMetaInfo?.TransferSyntax?.UID?.UID);
 

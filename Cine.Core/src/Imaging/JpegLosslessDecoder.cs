@@ -112,7 +112,7 @@ public static class JpegLosslessDecoder
                 default:
                     // Every other SOF type is refused rather than decoded wrongly. C4 (DHT), C8
                     // and CC are in this range but are not SOF markers.
-                    if (marker is >= 0xC0 and <= 0xCF && marker is not 0xC4 and not 0xC8 and not 0xCC)
+                    if (marker is >= 0xC0 and <= 0xCF && marker is not MarkerDht and not 0xC8 and not 0xCC)
                         throw new NotSupportedException(
                             $"JPEG Lossless: この符号化方式（SOF FF{marker:X2}）には対応していません。" +
                             "対応するのは SOF3（FFC3）だけです。");
@@ -580,15 +580,15 @@ public static class JpegLosslessDecoder
             // 遅い経路：10 ビット以上の符号。
             var code = reader.PeekBits(16);
             // Lengths 1 to 9 are all covered by the lookup table, so the search starts at 10.
-            for (var length10 = LookupBits + 1; length10 <= 16; length10++)
+            for (var codeLength = LookupBits + 1; codeLength <= 16; codeLength++)
             {
-                var candidate = code >> (16 - length10);
+                var candidate = code >> (16 - codeLength);
                 // Canonical codes of one length are consecutive. Because all shorter lengths have
                 // already failed, candidate is at least minCode here.
-                if (_maxCode[length10] >= 0 && candidate <= _maxCode[length10])
+                if (_maxCode[codeLength] >= 0 && candidate <= _maxCode[codeLength])
                 {
-                    reader.SkipBits(length10);
-                    return _values[_valPtr[length10] + candidate - _minCode[length10]];
+                    reader.SkipBits(codeLength);
+                    return _values[_valPtr[codeLength] + candidate - _minCode[codeLength]];
                 }
             }
             throw new InvalidDataException("JPEG Lossless: ハフマン符号が表にありません（データが壊れています）。");

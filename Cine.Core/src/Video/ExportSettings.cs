@@ -1,4 +1,5 @@
 using System.Threading;
+using Cine.Core.Dicom;
 using Cine.Core.Imaging;
 
 namespace Cine.Core.Video;
@@ -48,7 +49,7 @@ public sealed record PlaybackSpeed(double Factor, double? ExplicitFps = null)
         var fps = ExplicitFps ?? sourceFps * Factor;
         // Zero or negative results, including an ExplicitFps of 0, fall back to 15 before the
         // limits below apply.
-        if (fps <= 0) fps = 15;
+        if (fps <= 0) fps = FrameRate.Default;
         // The cap of 60 comes before the floor of 1. For example, a 2 fps source at 0.25 gives
         // 0.5, which is raised to 1.
         if (fps > 60) fps = 60;
