@@ -63,16 +63,16 @@ public static class ContentFingerprint
     /// 系列の恒久キー。置き場所の大文字小文字の違いでキーを変えないよう、置き場所は
     /// フルパスを大文字に正規化する。
     /// </summary>
-    public static string SeriesKey(GenericKind kind, string sourcePath, IEnumerable<(long Size, string Name)> files)
+    public static string SeriesKey(GenericKind kind, string sourcePath, IEnumerable<(long Size, string Fingerprint)> files)
     {
         var builder = new StringBuilder();
         builder.Append(kind == GenericKind.Video ? "video" : "image").Append('|');
         // The fingerprint depends on the order of files as given, since entries are appended in
         // sequence.
         builder.Append(Path.GetFullPath(sourcePath).TrimEnd('\\', '/').ToUpperInvariant()).Append('|');
-        foreach (var (size, name) in files)
+        foreach (var (size, fingerprint) in files)
         {
-            builder.Append(size).Append(':').Append(name).Append(';');
+            builder.Append(size).Append(':').Append(fingerprint).Append(';');
         }
         return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(builder.ToString())));
     }
