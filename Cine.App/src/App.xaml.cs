@@ -40,7 +40,7 @@ public partial class App : Application
 
         // The log is opened before the database so that a failure to open it is still recorded.
         // Its header says where the session ran.
-        _log = new AppLog(AppServices.LogDirectory, retentionDays: 30, sessionHeader: SessionHeader());
+        _log = new AppLog(AppServices.LogDirectory, retentionDays: AppLog.DefaultRetentionDays, sessionHeader: SessionHeader());
 
         // シリーズ再生は画面を持たないが、失敗を記録に残せるようにする。
         Cine.App.Playback.SeriesPlayer.LogSink = _log.Info;
@@ -274,7 +274,7 @@ public sealed class AppServices : IDisposable
     public static AppServices Open(AppLog? log = null, string? databasePath = null)
     {
         var db = CineDatabase.Open(databasePath);
-        return new AppServices(db, log ?? new AppLog(LogDirectory, retentionDays: 30), ownsLog: log is null);
+        return new AppServices(db, log ?? new AppLog(LogDirectory, retentionDays: AppLog.DefaultRetentionDays), ownsLog: log is null);
     }
 
     /// <summary>データベースと作業用の保管庫が使っている容量(バイト)。</summary>

@@ -34,19 +34,19 @@ public static class GenericImportRunner
         {
             foreach (var item in scan.Items)
             {
-                var copiedFiles = new List<(string Source, long SizeBytes, string Md5)>(item.Files.Count);
+                var fingerprintedFiles = new List<(string Source, long SizeBytes, string Fingerprint)>(item.Files.Count);
                 foreach (var file in item.Files)
                 {
                     // Cancel deletes any folder already made in this call.
                     if (cancellationToken.IsCancellationRequested) return Cancel(createdFolder);
 
-                    var (md5, bytes) = ContentFingerprint.Compute(file.Path, cancellationToken);
-                    copiedFiles.Add((file.Path, bytes, md5));
+                    var (fingerprint, length) = ContentFingerprint.Compute(file.Path, cancellationToken);
+                    fingerprintedFiles.Add((file.Path, length, fingerprint));
                     fingerprinted++;
                     progress?.Report(new ImportProgress(ImportPhase.Fingerprinting, fingerprinted, totalFiles));
                 }
 
-                var key = ContentFingerprint.SeriesKey(item.Kind, item.SourcePath, copiedFiles.Select(f => (f.SizeBytes, f.Md5)));
+                var key = ContentFingerprint.SeriesKey(item.Kind, item.SourcePath, fingerprintedFiles.Select(f => (f.SizeBytes, f.Fingerprint)));
                 // Only the first item with a given key is kept. The key is recorded before the
                 // registered check, so a registered duplicate is counted once.
                 if (!decided.Add(key)) continue;
@@ -64,7 +64,7 @@ public static class GenericImportRunner
                 if (workDirectory is null)
                 {
                     // コピーせず、元のパスをそのまま入れる
-                    files = copiedFiles.Select(f => new GenericImportFile(f.Source, f.SizeBytes, f.Md5)).ToList();
+                    files = fingerprintedFiles.Select(f => new GenericImportFile(f.Source, f.SizeBytes, f.Fingerprint)).ToList();
                 }
                 else
                 {
@@ -76,7 +76,7 @@ public static class GenericImportRunner
                         Directory.CreateDirectory(createdFolder);
                     }
 
-                    files = new List<GenericImportFile>(copiedFiles.Count);
+                    files = new List<GenericImportFile>(fingerprintedFiles.Count);
                     var target = createdFolder;
                     if (item.Kind == GenericKind.Image)
                     {
@@ -92,7 +92,7 @@ public static class GenericImportRunner
                     }
 
                     var ordinal = 0;
-                    foreach (var (sourcePath, sizeBytes, md5) in copiedFiles)
+                    foreach (var (sourcePath, sizeBytes, fingerprint) in fingerprintedFiles)
                     {
                         if (cancellationToken.IsCancellationRequested) return Cancel(createdFolder);
                         ordinal++;
@@ -108,7 +108,7 @@ public static class GenericImportRunner
                         File.Copy(sourcePath, destination, overwrite: true);
                         WorkAreaCleaner.MakeWritable(destination);
                         copied++;
-                        files.Add(new GenericImportFile(destination, sizeBytes, md5));
+                        files.Add(new GenericImportFile(destination, sizeBytes, fingerprint));
                     }
                 }
 

@@ -239,8 +239,8 @@ public static class ImportRunner
 
                 // The header is read again from the copy so the returned headers point into the
                 // workspace. A copy that does not parse is deleted.
-                var header2 = DicomHeader.TryRead(dest);
-                if (header2 is not null) copied.Add(header2);
+                var copiedHeader = DicomHeader.TryRead(dest);
+                if (copiedHeader is not null) copied.Add(copiedHeader);
                 else TryDeleteFile(dest);
             }
         }

@@ -62,10 +62,10 @@ public static class WorkAreaCleaner
     /// </summary>
     public static FileDeleteResult DeleteFilesUnder(IEnumerable<string> paths, string workDirectory)
     {
-        string base_;
+        string workRoot;
         // If the work area cannot be resolved, every path is counted as outside and nothing is
         // deleted.
-        try { base_ = WithSeparator(Path.GetFullPath(workDirectory)); }
+        try { workRoot = WithSeparator(Path.GetFullPath(workDirectory)); }
         catch (Exception ex) { return new FileDeleteResult(0, 0, paths.Count(), ex.GetType().Name); }
 
         var deleted = 0;
@@ -81,20 +81,20 @@ public static class WorkAreaCleaner
             catch { outside++; continue; }
 
             // Source media is never inside the work area, whatever the path string says.
-            if (!full.StartsWith(base_, StringComparison.OrdinalIgnoreCase) || full.Length <= base_.Length)
+            if (!full.StartsWith(workRoot, StringComparison.OrdinalIgnoreCase) || full.Length <= workRoot.Length)
             {
                 outside++;
                 continue;
             }
 
-            if (TryDeleteFile(full, out var ex))
+            if (TryDeleteFile(full, out var fileErrorType))
             {
                 deleted++;
             }
             else
             {
                 failed++;
-                errorType ??= ex;
+                errorType ??= fileErrorType;
             }
             // Parents are collected even when a deletion failed; pruning stops at any non-empty
             // folder anyway.
@@ -108,8 +108,8 @@ public static class WorkAreaCleaner
         {
             var current = dir;
             // Walks upward and stops before reaching the work area itself.
-            while (current is not null && WithSeparator(current).StartsWith(base_, StringComparison.OrdinalIgnoreCase)
-                                       && WithSeparator(current).Length > base_.Length)
+            while (current is not null && WithSeparator(current).StartsWith(workRoot, StringComparison.OrdinalIgnoreCase)
+                                       && WithSeparator(current).Length > workRoot.Length)
             {
                 try
                 {
