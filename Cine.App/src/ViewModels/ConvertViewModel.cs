@@ -73,8 +73,8 @@ namespace Cine.App.ViewModels {
             // them.
             _selectedSize = SizeOptions[0];
             JpegQualityOptions = new ObservableCollection<JpegQualityOptionVm>{
-                new() { Value = 95, Label = Loc.S("Convert_JpegHigh") },
-                new() { Value = 85, Label = Loc.S("Convert_JpegNormal") },
+                new() { Value = StillExporter.JpegQualityHigh, Label = Loc.S("Convert_JpegHigh") },
+                new() { Value = StillExporter.JpegQualityNormal, Label = Loc.S("Convert_JpegNormal") },
             };
             _selectedJpegQuality = JpegQualityOptions[0];
             AnonymizeOptions = new ObservableCollection<string>{
@@ -154,7 +154,7 @@ namespace Cine.App.ViewModels {
         /// <summary>
         /// Unlike SelectedSize, this setter accepts null, so quality falls back to 95.
         /// </summary>
-        public int JpegQuality => _selectedJpegQuality?.Value ?? 95;
+        public int JpegQuality => _selectedJpegQuality?.Value ?? StillExporter.JpegQualityHigh;
 
         // 種類は [動画 / 静止画] の相互排他で選ぶ。
         public bool IsVideo {
@@ -218,13 +218,13 @@ namespace Cine.App.ViewModels {
         /// <summary>
         /// Only still mode is checked. Above 10000 images, start is blocked.
         /// </summary>
-        public bool StillOverLimit => _isStill && _stillTotal > 10000;
-        public string StillOverLimitText => Loc.F("Convert_StillOverLimit", 10000, _stillTotal);
+        public bool StillOverLimit => _isStill && _stillTotal > StillExporter.MaxFiles;
+        public string StillOverLimitText => Loc.F("Convert_StillOverLimit", StillExporter.MaxFiles, _stillTotal);
         /// <summary>
         /// From 301 to 10000 images a confirmation is needed. 300 or fewer need none. Confirmation
         /// does not affect CanStart.
         /// </summary>
-        public bool NeedsStillConfirm => _isStill && _stillTotal > 300 && !StillOverLimit;
+        public bool NeedsStillConfirm => _isStill && _stillTotal > StillExporter.ConfirmAbove && !StillOverLimit;
 
         /// <summary>大きさの違う系列の取り合わせの警告。空文字なら表示しない。</summary>
         public string SizeMixText { get => _sizeMixText; set { if (Set(ref _sizeMixText, value)) Raise(nameof(HasSizeMix)); } }
@@ -889,9 +889,9 @@ namespace Cine.App.ViewModels {
                 int start = CanSpecifyRange && IsRangeSpecified ? _startFrame : 1;
                 int total = _totalFrames > 0 ? _totalFrames : 1;
                 // The start frame is passed as start - 1, so frame 1 is given as 0.
-                string windowPart = StillExporter.PlanNames("", VideoExporter.BuildBaseName(id, day, series, 1),
+                string example = StillExporter.PlanNames("", VideoExporter.BuildBaseName(id, day, series, 1),
                     start - 1, start - 1, Format, total, 1)[0];
-                FileNameSample = Loc.F(_hasActualName ? "Convert_FileNameStillRule" : "Convert_FileNameStillExample", windowPart);
+                FileNameSample = Loc.F(_hasActualName ? "Convert_FileNameStillRule" : "Convert_FileNameStillExample", example);
             } else {
                 string example = IsJoin
                     ? VideoExporter.BuildJoinedFileName(

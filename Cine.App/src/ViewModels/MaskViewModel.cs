@@ -126,7 +126,7 @@ public sealed class MaskViewModel : Notifier
         if (crop is { } c && _sourceWidth > 0 && _sourceHeight > 0
             && !FrameCropper.IsLargeEnough(_sourceWidth, _sourceHeight, c))
         {
-            Notice = Loc.F("Mask_CropTooSmall", 32);
+            Notice = Loc.F("Mask_CropTooSmall", FrameCropper.MinimumSize);
             return false;
         }
         // The new crop is stored and raised before CropChanged runs, so handlers read the new

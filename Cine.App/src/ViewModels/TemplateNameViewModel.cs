@@ -85,9 +85,9 @@ public sealed class TemplateNameViewModel : Notifier
         // characters. The first failure sets ErrorText and leaves name empty.
         var trimmed = (_nameText ?? "").Trim();
         if (trimmed.Length == 0) { ErrorText = Loc.S("TemplateName_Empty"); return false; }
-        if (trimmed.Length > 40)
+        if (trimmed.Length > MaskTemplateKey.MaxNameLength)
         {
-            ErrorText = Loc.F("TemplateName_TooLong", 40);
+            ErrorText = Loc.F("TemplateName_TooLong", MaskTemplateKey.MaxNameLength);
             return false;
         }
         var normalized = MaskTemplateKey.NormalizeName(trimmed);

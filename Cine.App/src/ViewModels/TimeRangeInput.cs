@@ -184,12 +184,12 @@ public static class TimeRangeInput
             var minutes = totalMinutes % 60;
             return Loc.F("TimeRange_SpanHours", hours) + (minutes > 0 ? Loc.F("TimeRange_SpanMinutes", minutes) : "");
         }
-        var days = 0;
+        var wholeHours = 0;
         var minute = totalSeconds / 60;
         var second = totalSeconds % 60;
         var builder = new StringBuilder();
-        if (days > 0) builder.Append(Loc.F("TimeRange_SpanHours", days));
-        if (minute > 0 || (days > 0 && second > 0)) builder.Append(Loc.F("TimeRange_SpanMinutes", minute));
+        if (wholeHours > 0) builder.Append(Loc.F("TimeRange_SpanHours", wholeHours));
+        if (minute > 0 || (wholeHours > 0 && second > 0)) builder.Append(Loc.F("TimeRange_SpanMinutes", minute));
         // 125 s gives 2 minutes 5 seconds. 120 s gives just 2 minutes.
         if (second > 0 || builder.Length == 0) builder.Append(Loc.F("TimeRange_SpanSeconds", second));
         return builder.ToString();
