@@ -14,11 +14,11 @@ public sealed class BoolToVisibility : IValueConverter
     {
         // Null and non-bool values count as false. The "invert" parameter is matched
         // case-insensitively, and Collapsed takes no layout space.
-        bool flag = value is true;
+        bool visible = value is true;
         // parameter が "invert" なら反転。
         if (parameter is string s && s.Equals("invert", StringComparison.OrdinalIgnoreCase))
-            flag = !flag;
-        return flag ? Visibility.Visible : Visibility.Collapsed;
+            visible = !visible;
+        return visible ? Visibility.Visible : Visibility.Collapsed;
     }
     public object ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)
         => throw new NotSupportedException();

@@ -101,10 +101,10 @@ public partial class MainWindow
             return;
 
         var url = Cine.App.Help.HelpLinks.ManualPage;
-        var openUrl = Cine.App.Help.HelpLinks.OpenUrl(url, out var urlReason);
-        if (openUrl) Log("取扱説明書の Web のページを開いた（ブラウザ）");
+        var opened = Cine.App.Help.HelpLinks.OpenUrl(url, out var urlReason);
+        if (opened) Log("取扱説明書の Web のページを開いた（ブラウザ）");
         else Log($"ブラウザを開けなかった（取扱説明書の Web・{urlReason ?? "不明"}）");
-        if (!openUrl)
+        if (!opened)
             System.Windows.MessageBox.Show(this, Cine.App.Help.HelpLinks.BrowserFailedText(url),
                 Loc.S("Main_Manual"), MessageBoxButton.OK, MessageBoxImage.Information);
     }

@@ -7,6 +7,7 @@ using Cine.App.Localization;
 using Cine.App.Playback;
 using Cine.App.ViewModels;
 using Cine.Core.Data;
+using Cine.Core.Dicom;
 
 namespace Cine.App.Views;
 
@@ -111,7 +112,7 @@ public partial class MainWindow
         double fps = Model.ResolvedFps;
         // An unknown or zero speed falls back to 15 fps, about 66.7 ms per tick. 30 fps gives
         // about 33.3 ms.
-        if (fps <= 0) fps = 15;
+        if (fps <= 0) fps = FrameRate.Default;
         _playTimer.Interval = TimeSpan.FromMilliseconds(1000.0 / fps);
     }
 }

@@ -66,11 +66,11 @@ public partial class MainWindow
     /// <summary>選んだシリーズの情報欄（大きさ・色の表し方・転送構文・装置）を出す。</summary>
     public void ShowSeriesInfo(SeriesItemVm? series)
     {
-        InfoSize.Text = series?.SizeText is { Length: > 0 } s ? s : "—";
+        InfoSize.Text = series?.SizeText is { Length: > 0 } size ? size : "—";
         InfoPhotometric.Text = series?.Photometric ?? "—";
-        InfoTransfer.Text = series?.TransferSyntaxText is { Length: > 0 } k ? k : "—";
-        InfoTransfer.ToolTip = series?.TransferSyntaxDetail is { Length: > 0 } td ? td : null;   // 正式名称（読めるときだけ）
+        InfoTransfer.Text = series?.TransferSyntaxText is { Length: > 0 } syntax ? syntax : "—";
+        InfoTransfer.ToolTip = series?.TransferSyntaxDetail is { Length: > 0 } syntaxDetail ? syntaxDetail : null;   // 正式名称（読めるときだけ）
         InfoDevice.Text = series?.DeviceName ?? "—";
-        InfoDevice.ToolTip = series?.DeviceName is { Length: > 0 } getName ? getName : null;
+        InfoDevice.ToolTip = series?.DeviceName is { Length: > 0 } device ? device : null;
     }
 }

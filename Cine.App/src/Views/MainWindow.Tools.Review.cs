@@ -66,7 +66,7 @@ public partial class MainWindow
             if (mixed) maskWindow.Model.SizeMixNotice = Loc.S("Mask_SizeMixNotice");
             Log($"マスク編集を開いた [{SeriesKey(series)}] "
                 + (player!.Snapshot?.ToShortText() ?? $"{player.FrameCount} フレーム")
-                + maskWindow.TemplateLogText + (clamped is { } cl ? $" / 確認する範囲 {cl.Describe()}" : "")
+                + maskWindow.TemplateLogText + (clamped is { } range ? $" / 確認する範囲 {range.Describe()}" : "")
                 + (mixed ? " / 大きさの違う画像が入っている（知らせを出した）" : "")
                 + (previewOwnsPlayer ? " / プレビュー中のデータを使った" : ""));
             maskWindow.ShowDialog();
@@ -78,18 +78,18 @@ public partial class MainWindow
             // A shared preview player was already counted by OpenSeries.
             if (!previewOwnsPlayer) FillCountedFrames(series, player);   // 枚数を調べたなら、覚えておく（自前で開いていたものの場合だけ）
             // 1 コマだけのものは速さを持たない（0）。
-            double targetFps = player.FrameCount > 1 ? player.SourceFps : 0;
+            double sourceFps = player.FrameCount > 1 ? player.SourceFps : 0;
             // A new result replaces any earlier review of the same series.
-            _reviewed[series.SeriesUid] = new ReviewResult(maskWindow.Result, maskWindow.Grayscale, targetFps,
+            _reviewed[series.SeriesUid] = new ReviewResult(maskWindow.Result, maskWindow.Grayscale, sourceFps,
                                                            maskWindow.Model.ReviewRange, player.FrameCount,
                                                            maskWindow.Model.Timeline);
             Log($"目視確認おわり [{SeriesKey(series)}] "
                 + $"矩形 {maskWindow.Result.Rects.Count} 個 / {maskWindow.Result.FillMode}"
                 + maskWindow.CropLogText
-                + (maskWindow.Result.Rects.Count(r => r.HasText) is var t and > 0 ? $" / 文字あり {t} 個" : "")
+                + (maskWindow.Result.Rects.Count(r => r.HasText) is var textCount and > 0 ? $" / 文字あり {textCount} 個" : "")
                 + $" / 階調 {(maskWindow.Grayscale is null ? "記載どおり" : "自動")}"
-                + (maskWindow.Model.ReviewRange is { } vr ? $" / 範囲 {vr.Describe()}" : " / 全フレーム")
-                + (targetFps > 0 ? $" / 元の速度 {targetFps:0.#} fps" : ""));
+                + (maskWindow.Model.ReviewRange is { } reviewRange ? $" / 範囲 {reviewRange.Describe()}" : " / 全フレーム")
+                + (sourceFps > 0 ? $" / 元の速度 {sourceFps:0.#} fps" : ""));
             return true;
         }
         catch (Exception ex)

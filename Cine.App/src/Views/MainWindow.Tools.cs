@@ -74,10 +74,10 @@ public partial class MainWindow
         Log($"変換の設定を開いた / 再生速度 {speed}"
             + (singleRange is { } r ? $" / 範囲 {r.Describe()} を引き継いだ" : "")
             + (rangedCount > 0 ? $" / 範囲のあるシリーズ {rangedCount} 本（各シリーズの範囲で書き出す）" : ""));
-        var targetSpeeds = jobs.Select(j => _reviewed.TryGetValue(j.SeriesUid, out var rv) ? rv.SourceFps : 0.0).ToList();
+        var sourceFps = jobs.Select(j => _reviewed.TryGetValue(j.SeriesUid, out var rv) ? rv.SourceFps : 0.0).ToList();
         var window = new ConvertWindow(jobs, Model.Speed, speed,
                                        license.NeedsWatermark, _services,
-                                       singleRange, license.State, Model, targetSpeeds)
+                                       singleRange, license.State, Model, sourceFps)
         {
             Owner = this
         };
@@ -92,8 +92,7 @@ public partial class MainWindow
                 + $"{(wanted?.Describe() ?? "全フレーム")} → 確認をやり直す");
             // The convert window owns the mask window so it stacks above it.
             if (!ReviewSeries(series, 1, 1, goesToConvert: true, wantedRange: wanted, ownerOverride: window)) return null;
-            var newJob = BuildJob(series, overrideRange: true, range: wanted);
-            return newJob;
+            return BuildJob(series, overrideRange: true, range: wanted);
         };
         // 前回の出力フォルダを覚えておく。
         window.Model.OutputFolder = _services.Database.GetSetting(OutputFolderKey) ?? "";

@@ -55,11 +55,10 @@ public static class ShotRunner
     {
         EnsureApplication();
         // Reports whether an Application exists. Only the next line yields -1 when none does.
-        List<string> r = new() { $"Application.Current = {(Application.Current == null ? "なし" : "あり")}" };
+        List<string> clue = new() { $"Application.Current = {(Application.Current == null ? "なし" : "あり")}" };
 
-        r.Add($"Application.Resources 件数 = {Application.Current?.Resources.MergedDictionaries.Count ?? -1}");
+        clue.Add($"Application.Resources 件数 = {Application.Current?.Resources.MergedDictionaries.Count ?? -1}");
 
-        List<string> clue = r;
         MainWindow window = new();
         window.Show();
         window.UpdateLayout();
@@ -289,15 +288,15 @@ public static class ShotRunner
         // Index 0 puts the generic study above the four DICOM samples.
         model.Studies.Insert(0, study);
 
-        SeriesItemVm calibration = study.Series[0];
-        model.SelectedSeries = calibration;
+        SeriesItemVm video = study.Series[0];
+        model.SelectedSeries = video;
         // Clears the preview state that FillSampleStudies left for the DICOM series, so the
         // preview and the info panel agree on the selected video.
         model.FrameCount = 0;
         model.SourceFps = 0;
         model.PreviewImage = null;
         model.PreviewError = "";
-        window.ShowSeriesInfo(calibration);
+        window.ShowSeriesInfo(video);
 
         (string message, string detail) = MainViewModel.BuildGenericImportMessage(videos: 2, imageFolders: 1, images: 12, alreadyRegistered: 0, fromRemovable: false);
         model.SetStatus(message, detail);
@@ -745,11 +744,11 @@ public static class ShotRunner
                     // Frame 17 is the same index that FillSampleStudies sets as FrameIndex, so the
                     // preview agrees with the position shown.
                     PixelFrame frame = image.GetFrame(17);
-                    BitmapSource bi = BitmapSource.Create(frame.Width, frame.Height, 96, 96, PixelFormats.Bgra32, null, frame.Bgra, frame.Stride);
+                    BitmapSource bitmap = BitmapSource.Create(frame.Width, frame.Height, 96, 96, PixelFormats.Bgra32, null, frame.Bgra, frame.Stride);
                     // Freezing makes the bitmap immutable so it can be shared across threads and
                     // bindings.
-                    bi.Freeze();
-                    return bi;
+                    bitmap.Freeze();
+                    return bitmap;
                 }
             }
         }
@@ -823,8 +822,7 @@ public static class ShotRunner
         window.Close();
         Dispatch();
 
-        Shot shot = new(name, path, width, height);
-        return shot;
+        return new Shot(name, path, width, height);
     }
 
     /// <summary>
