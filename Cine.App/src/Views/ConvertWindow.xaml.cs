@@ -947,8 +947,8 @@ public partial class ConvertWindow : Window
             // The joined file is named after the first job in join order, with sequence 1.
             var first = ordered[0];
             var baseName = VideoExporter.BuildBaseName(settings.KeepPatientId ? first.PatientId : null, first.StudyDate, first.SeriesNumber, 1);
-            var fileName = VideoExporter.EnsureUniquePath(Path.Combine(settings.OutputFolder, VideoExporter.BuildJoinedFileName(baseName, ordered.Count, settings.Format)));
-            var result = VideoExporter.ExportJoined(parts, fileName, options);
+            var path = VideoExporter.EnsureUniquePath(Path.Combine(settings.OutputFolder, VideoExporter.BuildJoinedFileName(baseName, ordered.Count, settings.Format)));
+            var result = VideoExporter.ExportJoined(parts, path, options);
             _services?.Operations.Add($"つないだ: {ordered.Count} 本 → 1本 / {result.FrameCount} コマ / {result.Fps:0.#} fps / {result.Width}x{result.Height}");
             return new ConvertReport { Written = 1, Outputs = new List<string> { result.Path } };
         }
@@ -1229,8 +1229,7 @@ public partial class ConvertWindow : Window
             return;
         }
         // 右は動かせる範囲の中から選ぶ。
-        var right = SideBySide.AlignByPosition(leftLocations, Model.Side.LeftIndex, rightLocations, Model.Side.RightMin, Model.Side.RightMax, out _);
-        Model.Side.RightIndex = right;
+        Model.Side.RightIndex = SideBySide.AlignByPosition(leftLocations, Model.Side.LeftIndex, rightLocations, Model.Side.RightMin, Model.Side.RightMax, out _);
         UpdateAlignNote();
     }
 
@@ -1255,16 +1254,16 @@ public partial class ConvertWindow : Window
             return;
         }
         SideBySide.AlignByPosition(leftLocations, side.LeftIndex, rightLocations, side.RightMin, side.RightMax, out var distance);
-        var left = side.LeftIndex < leftLocations.Count ? leftLocations[side.LeftIndex] : null;
+        var leftLocation = side.LeftIndex < leftLocations.Count ? leftLocations[side.LeftIndex] : null;
         // A match counts as far when it is more than 1.5 times the larger slice spacing. For
         // example, spacings of 1.0 and 2.5 mm give 3.75 mm. A missing spacing counts as 0, so any
         // positive distance is then far.
         var threshold = Math.Max(_sideLeftSpacing ?? 0, _sideRightSpacing ?? 0) * 1.5;
-        side.AlignNoteText = double.IsNaN(distance) || left is null
+        side.AlignNoteText = double.IsNaN(distance) || leftLocation is null
             ? Loc.S("Convert_SideAutoNoPosition")
             : distance > threshold
                 ? Loc.F("Convert_SideAutoFar", side.LeftIndex + 1, side.RightIndex + 1, Mm(distance))
-                : Loc.F("Convert_SideAutoNote", side.LeftIndex + 1, side.RightIndex + 1, Mm(left.Value));
+                : Loc.F("Convert_SideAutoNote", side.LeftIndex + 1, side.RightIndex + 1, Mm(leftLocation.Value));
     }
 
     void UpdateSideSize()
@@ -1379,8 +1378,8 @@ public partial class ConvertWindow : Window
         try
         {
             // The indices in the request refer to _jobs as captured when the settings were taken.
-            var left = _jobs[request.LeftJob];
-            var right = _jobs[request.RightJob];
+            var left = _jobs[request.LeftJobIndex];
+            var right = _jobs[request.RightJobIndex];
             // 依頼を受けてから開く。
             leftSource = OpenSource(left);
             failureData = leftSource.Snapshot;
@@ -1405,9 +1404,9 @@ public partial class ConvertWindow : Window
             };
             // 書き出す図の名前は左のファイルのものを使う。
             var baseName = VideoExporter.BuildBaseName(settings.KeepPatientId ? left.PatientId : null, left.StudyDate, left.SeriesNumber, anonymousIndex: 1);
-            var fileName = VideoExporter.EnsureUniquePath(Path.Combine(settings.OutputFolder, VideoExporter.BuildSideBySideFileName(baseName, settings.Format)));
+            var path = VideoExporter.EnsureUniquePath(Path.Combine(settings.OutputFolder, VideoExporter.BuildSideBySideFileName(baseName, settings.Format)));
             var result = VideoExporter.ExportSideBySide(new SideBySidePart(leftSource, left.Masks, request.Left),
-                new SideBySidePart(rightSource, right.Masks, request.Right), request.Step, request.End, fileName, options);
+                new SideBySidePart(rightSource, right.Masks, request.Right), request.Step, request.End, path, options);
             _services?.Operations.Add($"左右に並べた: 左 {request.Left.Start + 1} / 右 {request.Right.Start + 1} から / {result.FrameCount} コマ / {result.Fps:0.#} fps / {result.Width}x{result.Height} / {result.SpeedDescription}");
             return new ConvertReport { Written = 1, Outputs = new List<string> { result.Path } };
         }
@@ -1451,7 +1450,7 @@ public partial class ConvertWindow : Window
         int? EndFrame,
         PlaybackSpeed Speed,
         bool Watermark,
-        int JpegQuality = 95,
+        int JpegQuality = StillExporter.JpegQualityHigh,
         bool Join = false,
         SideBySideRequest? Side = null);
 }

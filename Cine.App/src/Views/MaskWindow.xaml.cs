@@ -265,12 +265,12 @@ public partial class MaskWindow : Window
             if (loaded != null && (loaded.HasAny || loaded.HasCrop))
             {
                 Model.LoadFrom(loaded);
-                var sized = Model.HasTemplateSizeText
+                var appliedNotice = Model.HasTemplateSizeText
                     ? Localization.Loc.F("Mask_TemplateAppliedSized", templateSizeText)
                     : Localization.Loc.S("Mask_TemplateApplied");
                 Model.Notice = loaded.HasCrop
-                    ? sized + "\n" + Localization.Loc.S("Mask_TemplateCropApplied")
-                    : sized;
+                    ? appliedNotice + "\n" + Localization.Loc.S("Mask_TemplateCropApplied")
+                    : appliedNotice;
                 TemplateLookup = MaskTemplateLookup.Applied;
                 TemplateRectCount = loaded.Rects.Count;
                 TemplateHadCrop = loaded.HasCrop;
@@ -331,11 +331,11 @@ public partial class MaskWindow : Window
 
         // The frame is redrawn even when the review stays, so the preview shows the new masks. The
         // result is captured so the frame counts as reviewed only if it was actually redrawn.
-        var same = ShowFrame(Model.FrameIndex);
+        var shown = ShowFrame(Model.FrameIndex);
         if (!mayExpose) return;
 
         Model.ResetReview();
-        if (same) Model.MarkReviewed(Model.FrameIndex);
+        if (shown) Model.MarkReviewed(Model.FrameIndex);
         Model.Notice = Localization.Loc.S("Mask_ReviewReset");
     }
 
@@ -350,9 +350,9 @@ public partial class MaskWindow : Window
         if (_player != null) _player.UseAutoGrayscale = Model.IsGrayscaleAuto;
         ClearRendered();
 
-        var same = ShowFrame(Model.FrameIndex);
+        var shown = ShowFrame(Model.FrameIndex);
         Model.ResetReview();
-        if (same) Model.MarkReviewed(Model.FrameIndex);
+        if (shown) Model.MarkReviewed(Model.FrameIndex);
         Model.GrayscaleNotice = Model.IsGrayscaleAuto
             ? Localization.Loc.S("Mask_GrayscaleNotice") : "";
         Model.Notice = Localization.Loc.S("Mask_GrayscaleReset");
@@ -531,7 +531,7 @@ public partial class MaskWindow : Window
         // Overlay.Width stays NaN until LayoutOverlay has run once.
         var visibility = rect == null || double.IsNaN(w) || double.IsNaN(h)
             ? Visibility.Collapsed : Visibility.Visible;
-        foreach (FrameworkElement e in new UIElement[]
+        foreach (var e in new UIElement[]
         {
             CropDimTop, CropDimBottom, CropDimLeft, CropDimRight, CropFrame,
             CropHandleTL, CropHandleTR, CropHandleBL, CropHandleBR,
@@ -572,8 +572,8 @@ public partial class MaskWindow : Window
         var w = Overlay.Width;
         var h = Overlay.Height;
         // 小さすぎる枠にしない。元の大きさが分かれば元の 32 px、分からなければ画面の 8 px。
-        var minW = Model.SourceWidth > 0 ? Math.Min(w, 32 * w / Model.SourceWidth) : 8;
-        var minH = Model.SourceHeight > 0 ? Math.Min(h, 32 * h / Model.SourceHeight) : 8;
+        var minW = Model.SourceWidth > 0 ? Math.Min(w, FrameCropper.MinimumSize * w / Model.SourceWidth) : 8;
+        var minH = Model.SourceHeight > 0 ? Math.Min(h, FrameCropper.MinimumSize * h / Model.SourceHeight) : 8;
 
         var left = d.Left;
         var top = d.Top;
@@ -689,11 +689,11 @@ public partial class MaskWindow : Window
         }
 
         // パネルの大きさで割って正規化矩形にする。
-        var n = MaskRect.FromCorners(_dragStart.X / w, _dragStart.Y / h, end.X / w, end.Y / h);
+        var rect = MaskRect.FromCorners(_dragStart.X / w, _dragStart.Y / h, end.X / w, end.Y / h);
         if (Model.IsDrawingCrop)
         {
             // On rejection the crop drawing mode stays on, so the user can try again.
-            if (Model.TrySetCrop(n))
+            if (Model.TrySetCrop(rect))
             {
                 Model.IsDrawingCrop = false;
                 LogSink?.Invoke("切り出し枠を置いた [" + LogKey + "]" + CropLogText);
@@ -707,7 +707,7 @@ public partial class MaskWindow : Window
             return;
         }
         // The new rect is laid out at the current overlay size so it appears at once.
-        Model.AddRect(n).Layout(w, h);
+        Model.AddRect(rect).Layout(w, h);
     }
 
     private void CancelDrag()
@@ -819,12 +819,12 @@ public partial class MaskWindow : Window
 
     private void SaveTemplate()
     {
-        var sizeWord = Model.HasTemplateSizeText
+        var savedNotice = Model.HasTemplateSizeText
             ? Localization.Loc.F("Mask_TemplateSavedSized", TemplateSizeText)
             : Localization.Loc.S("Mask_TemplateSaved");
         if (_templates == null)
         {
-            Model.Notice = sizeWord;
+            Model.Notice = savedNotice;
             return;
         }
         if (Model.IsGenericTemplate)
@@ -842,8 +842,8 @@ public partial class MaskWindow : Window
         {
             _templates.Save(TemplateKey, Model.ToMaskSet(TemplateKey));
             Model.Notice = Model.HasCrop
-                ? sizeWord + "\n" + Localization.Loc.S("Mask_TemplateCropSaved")
-                : sizeWord;
+                ? savedNotice + "\n" + Localization.Loc.S("Mask_TemplateCropSaved")
+                : savedNotice;
             // Text rects are mentioned separately after saving.
             if (Model.TextRectCount > 0)
                 Model.Notice += "\n" + Localization.Loc.S("Mask_TemplateTextNotSaved");

@@ -6,8 +6,8 @@ namespace Cine.App.Views;
 
 /// <summary>What conversion was asked to do: the inputs and nothing mutable.</summary>
 public sealed record SideBySideRequest(
-    int LeftJob,
-    int RightJob,
+    int LeftJobIndex,
+    int RightJobIndex,
     SideInput Left,
     SideInput Right,
     SideBySideStep Step,
