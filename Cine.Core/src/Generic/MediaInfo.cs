@@ -4,7 +4,8 @@ namespace Cine.Core.Generic;
 /// 非 DICOM のメディア実体から取得したメタデータ (解析は <see cref="MediaHeaderProbe"/>)。
 ///
 /// Kind は取得に成功した瞬間に確定する。
-/// ここに置く値はすべて `files` 行に載り、送信メタデータにも流れるので、PHI・匿名化境界に効く: <b>値は非 DICOM 由来として記録し、呼び出し側が
+/// ここに置く値はすべて `files` 行に載り、送信メタデータにも流れるので、PHI・匿名化境界に効く:
+/// <b>値は非 DICOM 由来として記録し、呼び出し側が
 /// DICOM に入れてはならない</b>。
 /// </summary>
 /// <param name="Kind">判定済みの種別 (<see cref="GenericKind.Image"/> または <see cref="GenericKind.Video"/>)。</param>
